@@ -1,0 +1,4 @@
+using System.Reflection;
+
+[assembly: AssemblyVersion("0.25.0.0")]
+[assembly: AssemblyFileVersion("0.25.0.0")]
