@@ -78,12 +78,12 @@ public sealed class CloudClient
         var answer = await PostAsync<SignInAnswer>("/v1/cloud/create", new
         {
             email,
-            salt = Convert.ToBase64String(salt),
+            salt = System.Convert.ToBase64String(salt),
             iterations = 600000,
-            auth = Convert.ToBase64String(serverAuth),
-            rAuth = Convert.ToBase64String(rAuth),
-            wrappedKey = Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
-            recoveryWrappedKey = Convert.ToBase64String(VaultCrypto.Seal(rLock, vaultKey, KeyPurpose)),
+            auth = System.Convert.ToBase64String(serverAuth),
+            rAuth = System.Convert.ToBase64String(rAuth),
+            wrappedKey = System.Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
+            recoveryWrappedKey = System.Convert.ToBase64String(VaultCrypto.Seal(rLock, vaultKey, KeyPurpose)),
         }, ct).ConfigureAwait(false);
 
         // The unwrapped vault key is kept only in the session and is gone when the session is
@@ -101,12 +101,12 @@ public sealed class CloudClient
         // The salt and iteration count come from the server, so this derivation reproduces the one
         // made at creation.
         var (lockKey, serverAuth) = await Task.Run(() => VaultCrypto.FromPassword(
-            password, Convert.FromBase64String(p.Salt), p.Iterations), ct).ConfigureAwait(false);
+            password, System.Convert.FromBase64String(p.Salt), p.Iterations), ct).ConfigureAwait(false);
 
         var answer = await PostAsync<SignInAnswer>("/v1/cloud/signin", new
         {
             email,
-            auth = Convert.ToBase64String(serverAuth),
+            auth = System.Convert.ToBase64String(serverAuth),
         }, ct).ConfigureAwait(false);
 
         byte[] vaultKey;
@@ -114,7 +114,7 @@ public sealed class CloudClient
         {
             // The server checks only the auth value. The password-derived lock key never leaves
             // this device, and the wrap is opened here.
-            vaultKey = VaultCrypto.Open(lockKey, Convert.FromBase64String(answer.WrappedKey), KeyPurpose);
+            vaultKey = VaultCrypto.Open(lockKey, System.Convert.FromBase64String(answer.WrappedKey), KeyPurpose);
         }
         catch (CryptographicException ex)
         {
@@ -135,7 +135,7 @@ public sealed class CloudClient
         var recovery = VaultCrypto.ParseRecovery(recoveryText)
             ?? throw new CloudException("That recovery key is not complete. It has eight groups of four letters and digits.");
         var (rLock, rAuth) = VaultCrypto.FromRecovery(recovery, email);
-        var auth = Convert.ToBase64String(rAuth);
+        var auth = System.Convert.ToBase64String(rAuth);
         // The recovery auth proves the recovery key to the server before any wrapped key is
         // released.
         var got = await PostAsync<RecoveryAnswer>("/v1/cloud/recover/key", new { email, auth }, ct)
@@ -144,7 +144,7 @@ public sealed class CloudClient
         byte[] vaultKey;
         try
         {
-            vaultKey = VaultCrypto.Open(rLock, Convert.FromBase64String(got.RecoveryWrappedKey), KeyPurpose);
+            vaultKey = VaultCrypto.Open(rLock, System.Convert.FromBase64String(got.RecoveryWrappedKey), KeyPurpose);
         }
         catch (CryptographicException ex)
         {
@@ -161,10 +161,10 @@ public sealed class CloudClient
         {
             email,
             rAuth = auth,
-            salt = Convert.ToBase64String(salt),
+            salt = System.Convert.ToBase64String(salt),
             iterations = 600000,
-            auth = Convert.ToBase64String(serverAuth),
-            wrappedKey = Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
+            auth = System.Convert.ToBase64String(serverAuth),
+            wrappedKey = System.Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
         }, ct).ConfigureAwait(false);
 
         Session = new CloudSessionState(email, answer.Token, answer.Expires, vaultKey);
@@ -210,12 +210,12 @@ public sealed class CloudClient
         var key = KeyOrThrow();
         var sealed_ = await Task.Run(() => VaultCrypto.Seal(key, Pack(contacts), DataPurpose),
                                      ct).ConfigureAwait(false);
-        var sealedSummary = Convert.ToBase64String(
+        var sealedSummary = System.Convert.ToBase64String(
             VaultCrypto.Seal(key, JsonSerializer.SerializeToUtf8Bytes(summary, Json), SummaryPurpose));
         // The hash is over the sealed bytes, not the contacts. The same value is checked against
         // the server's answer and against the read-back copy, so any change in transit or in
         // storage shows up as a mismatch.
-        var expected = Convert.ToHexStringLower(SHA256.HashData(sealed_));
+        var expected = System.Convert.ToHexStringLower(SHA256.HashData(sealed_));
 
         using var request = Authed(HttpMethod.Put, "/v1/cloud/versions");
         // The upload covers the first 80% of progress; the read-back below covers the rest.
@@ -238,7 +238,7 @@ public sealed class CloudClient
         var back = await DownloadAsync(saved.Id,
             p => progress?.Report(0.8 + (p * 0.2)), ct).ConfigureAwait(false);
         // Ordinal comparison works here because both sides come from ToHexStringLower.
-        if (!Convert.ToHexStringLower(SHA256.HashData(back)).Equals(expected, StringComparison.Ordinal))
+        if (!System.Convert.ToHexStringLower(SHA256.HashData(back)).Equals(expected, StringComparison.Ordinal))
         {
             throw new CloudException(
                 "The saved version did not read back the same. Nothing was lost here; try again.");
@@ -325,7 +325,7 @@ public sealed class CloudClient
         try
         {
             return JsonSerializer.Deserialize<CloudSummary>(
-                VaultCrypto.Open(key, Convert.FromBase64String(sealedSummary), SummaryPurpose), Json);
+                VaultCrypto.Open(key, System.Convert.FromBase64String(sealedSummary), SummaryPurpose), Json);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException or JsonException)
         {

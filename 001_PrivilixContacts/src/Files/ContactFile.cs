@@ -72,8 +72,8 @@ public static class ContactFile
         var mapping = header.Select(ContactTable.Guess).ToList();
         // If no column maps to a field, the header may not describe contacts at all, so no
         // contacts are built from it.
-        var contacts = mapping.Any(m => m != Field.Skip)
-            ? ContactTable.FromRows(rows, mapping, headerRow: true)
+        var contacts = mapping.Any(m => m != Field.Ignore)
+            ? ContactTable.FromRows(rows, mapping, firstRowIsHeader: true)
             : [];
         for (var i = 0; i < contacts.Count; i++)
             contacts[i].Origin = new ContactOrigin(Path.GetFileName(path), i, VCardVersion.Unknown);

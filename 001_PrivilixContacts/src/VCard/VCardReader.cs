@@ -444,7 +444,7 @@ public static class VCardReader
             // Missing '=' padding is added so that truncated-padding base64 still decodes. For
             // example, 10 characters gets two '=' to make 12. A remainder of 1 can never be valid
             // base64 and ends in the FormatException branch.
-            data = Convert.FromBase64String(cleaned.Length % 4 == 0 ? cleaned : cleaned + new string('=', 4 - cleaned.Length % 4));
+            data = System.Convert.FromBase64String(cleaned.Length % 4 == 0 ? cleaned : cleaned + new string('=', 4 - cleaned.Length % 4));
             // Base64 that decodes to zero bytes counts as no photo.
             return data.Length > 0;
         }

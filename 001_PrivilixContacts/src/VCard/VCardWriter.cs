@@ -14,7 +14,7 @@ namespace Privilix.Contacts.VCard;
 public sealed record WriteOptions(VCardVersion Version)
 {
     public bool IncludePhotos { get; init; } = true;
-    public NumberStyle Numbers { get; init; } = NumberStyle.None;
+    public NumberStyle Numbers { get; init; } = NumberStyle.AsSaved;
     public string DefaultRegion { get; init; } = "US";
     public bool IncludeExtras { get; init; } = true;
     public bool Bom { get; init; }
@@ -197,7 +197,7 @@ public static partial class VCardWriter
             return;
         }
 
-        string b64 = Convert.ToBase64String(photo.Data);
+        string b64 = System.Convert.ToBase64String(photo.Data);
         switch (v)
         {
             case VCardVersion.V21:
