@@ -626,7 +626,7 @@ public static class ContactTable
         // ',' and '/' separate type WORDS in labels like "WORK, VOICE" -
         // but a trailing ", pref" is the set-the-flag marker (Outlook's
         // "Business, pref"), not a third type
-        foreach (string word in s.Split(new[] { ' ', ',', '/' }, StringSplitOptions.RemoveEmptyEntries))
+        foreach (string word in s.Split(new[] { ' ', ',', '/', '(', ')' }, StringSplitOptions.RemoveEmptyEntries))
         {
             switch (word)
             {

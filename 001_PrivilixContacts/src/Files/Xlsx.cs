@@ -9,7 +9,19 @@ public static class Xlsx
     public static List<string[]> Read(byte[] bytes)
     {
         ArgumentNullException.ThrowIfNull(bytes);
-        using var workbook = new XLWorkbook(new MemoryStream(bytes));
+        XLWorkbook workbook;
+        try
+        {
+            workbook = new XLWorkbook(new MemoryStream(bytes));
+        }
+        catch (Exception ex) when (ex is not OutOfMemoryException)
+        {
+            // A ZIP that is no workbook, or a damaged one: refused as ContactFile.Load refuses
+            // what it cannot read.
+            throw new InvalidDataException("This is not a vCard (.vcf), CSV or Excel (.xlsx) file.", ex);
+        }
+
+        using var _ = workbook;
         var sheet = workbook.Worksheets.First();
         var used = sheet.RangeUsed();
         if (used is null)
