@@ -31,6 +31,7 @@ public class FilesAndReportsTests
         Assert.Equal("Switzerland:1|United States:1|Unknown country:1", Names(SplitMode.ByCountry));
         Assert.Equal("#:1|A:1|B:1", Names(SplitMode.ByFirstLetter));
         Assert.Equal("Ann:1|bob:1|2nd line:1", Names(SplitMode.PerContact));
+        Assert.Equal("Swisscom:1|Unknown network:2", Names(SplitMode.ByNetwork));
     }
 
     [Fact]

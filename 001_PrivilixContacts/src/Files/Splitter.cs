@@ -16,6 +16,8 @@ public enum SplitMode
     ByFirstLetter,
     /// <summary>One part per contact.</summary>
     PerContact,
+    /// <summary>One part per network, taken from the carrier of the contact's first phone.</summary>
+    ByNetwork,
 }
 
 public static class Splitter
@@ -75,6 +77,20 @@ public static class Splitter
                 // These keys are not passed through Safe: "#" or a single uppercase letter is used
                 // as the name as is.
                 return letters.Select(g => (g.Key, g.ToList())).ToList();
+            }
+            case SplitMode.ByNetwork:
+            {
+                var networks = contacts
+                    .GroupBy(c =>
+                    {
+                        var first = c.Phones.FirstOrDefault();
+                        // As for countries: a stored analysis is reused, and a number with no
+                        // carrier is gathered under "Unknown network".
+                        var info = first?.Info ?? (first is null ? null : PhoneAnalyzer.Analyze(first.Value, defaultRegion));
+                        return info is { Carrier.Length: > 0 } i ? i.Carrier : "Unknown network";
+                    }, StringComparer.OrdinalIgnoreCase)
+                    .OrderBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase);
+                return networks.Select(g => (Safe(g.Key), g.ToList())).ToList();
             }
             default:
                 return contacts.Select((c, i) =>

@@ -55,7 +55,7 @@ public static class CloudStore
             }
             // The vault key was stored as Base64 text; a damaged string throws a FormatException
             // and ends in Forget below.
-            Client.Resume(new CloudSessionState(saved.Email, saved.Token, saved.Expires, Convert.FromBase64String(saved.Key)));
+            Client.Resume(new CloudSessionState(saved.Email, saved.Token, saved.Expires, System.Convert.FromBase64String(saved.Key)));
             return true;
         }
         catch (Exception exc) when (exc is IOException or UnauthorizedAccessException or CryptographicException
@@ -85,7 +85,7 @@ public static class CloudStore
             Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!);
             // Holds the token and vault key but never the password; the whole JSON is encrypted
             // before it reaches disk.
-            byte[] json = JsonSerializer.SerializeToUtf8Bytes(new Saved(session.Email, session.Token, session.Expires, Convert.ToBase64String(session.VaultKey)));
+            byte[] json = JsonSerializer.SerializeToUtf8Bytes(new Saved(session.Email, session.Token, session.Expires, System.Convert.ToBase64String(session.VaultKey)));
             File.WriteAllBytes(StatePath, ProtectedData.Protect(json, null, DataProtectionScope.CurrentUser));
         }
         catch (Exception exc) when (exc is IOException or UnauthorizedAccessException or CryptographicException)

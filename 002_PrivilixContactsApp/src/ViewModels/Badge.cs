@@ -16,13 +16,13 @@ public sealed class Badge
 	public String Text => kind switch
 	{
 		ProblemKind.Duplicate => "Duplicate",
-		ProblemKind.MissingCode => "No country code",
-		ProblemKind.Invalid => "Invalid",
-		ProblemKind.DuplicateNumber => "Number twice",
+		ProblemKind.MissingCountryCode => "No country code",
+		ProblemKind.InvalidNumber => "Invalid",
+		ProblemKind.RepeatedNumber => "Number twice",
 		ProblemKind.Empty => "Empty",
 		ProblemKind.NoName => "No name",
 		ProblemKind.NoNumber => "No number",
-		ProblemKind.NameLost => "Name lost",
+		ProblemKind.LostName => "Name lost",
 		ProblemKind.Repaired => "Repaired",
 		_ => String.Empty,
 	};
@@ -31,7 +31,7 @@ public sealed class Badge
 	String Tone => kind switch
 	{
 		ProblemKind.Repaired => "Green",
-		ProblemKind.Invalid or ProblemKind.Empty or ProblemKind.NameLost => "Maroon",
+		ProblemKind.InvalidNumber or ProblemKind.Empty or ProblemKind.LostName => "Maroon",
 		_ => "Indigo",
 	};
 

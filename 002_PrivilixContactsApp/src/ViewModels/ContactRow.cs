@@ -120,13 +120,13 @@ public sealed class ContactRow
 		Problems.Min() switch
 		{
 			ProblemKind.Duplicate => "Duplicate",
-			ProblemKind.MissingCode => "No country code",
-			ProblemKind.Invalid => "Invalid number",
-			ProblemKind.DuplicateNumber => "Number twice",
+			ProblemKind.MissingCountryCode => "No country code",
+			ProblemKind.InvalidNumber => "Invalid number",
+			ProblemKind.RepeatedNumber => "Number twice",
 			ProblemKind.Empty => "Empty",
 			ProblemKind.NoName => "No name",
 			ProblemKind.NoNumber => "No number",
-			ProblemKind.NameLost => "Name lost",
+			ProblemKind.LostName => "Name lost",
 			ProblemKind.Repaired => "Repaired",
 			_ => String.Empty,
 		};
@@ -140,7 +140,7 @@ public sealed class ContactRow
 	/// badge disagree.
 	/// </summary>
 	int TagTone => Problems.Count == 0 ? 0 : Problems.Min() switch { ProblemKind.Repaired => 1,
-		ProblemKind.NameLost or ProblemKind.Empty or ProblemKind.Invalid => 2, _ => 0 };
+		ProblemKind.LostName or ProblemKind.Empty or ProblemKind.InvalidNumber => 2, _ => 0 };
 
 	// The grid's columns, each a string the row already knew.
 	public String Groups => String.Join(", ", Contact.Categories);

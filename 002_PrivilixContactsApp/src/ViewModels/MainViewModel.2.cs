@@ -4,9 +4,7 @@ using System.Globalization;
 using Privilix.Contacts.Analysis;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Cloud;
-using Privilix.Contacts.Formats;
 using Privilix.Contacts.Phones;
-using Privilix.Contacts.App.Infrastructure;
 using Privilix.Contacts.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -17,6 +15,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using WinRT.Interop;
+using Privilix.Contacts.Files;
 using Privilix.Contacts.Model;
 using Microsoft.UI.Dispatching;
 using CloudStore = Privilix.Contacts.App.Services.CloudStore;
@@ -152,10 +151,10 @@ public sealed partial class MainViewModel : ObservableObject
     public bool IsCloudCreate => CloudMode == 1;
     public bool IsCloudRecover => CloudMode == 2;
     public bool ShowCloudNewPassword => CloudMode is 1 or 2;
-    public int CloudStrength => VaultCrypto.Strength(CloudPassword).Score;
+    public int CloudStrength => VaultCrypto.Strength(CloudPassword).Level;
     public string CloudStrengthText => CloudPassword.Length == 0
         ? "Recommended: 12 characters or more, mixing words, numbers and a symbol."
-        : VaultCrypto.Strength(CloudPassword).Words;
+        : VaultCrypto.Strength(CloudPassword).Text;
     public string CloudNavDetail => !IsCloudSignedIn
         ? "Private, encrypted copies"
         : LastCloudSave.Length > 0 ? LastCloudSave : "Signed in";
@@ -201,9 +200,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         var strength = VaultCrypto.Strength(CloudPassword);
         // Scores below 2 are refused; the strength words explain why.
-        if (strength.Score < 2)
+        if (strength.Level < 2)
             return "Choose a stronger password: 12 characters or more works best. "
-                + strength.Words;
+                + strength.Text;
         return CloudPassword != CloudPasswordAgain
             ? "The two passwords are not the same." : null;
     }
@@ -245,16 +244,16 @@ public sealed partial class MainViewModel : ObservableObject
                     // A non-empty CloudRecoveryKey makes ShowCloudRecoveryKey true, and the key
                     // stays on screen until CloudRecoveryKeySaved empties it.
                     CloudRecoveryKey = await CloudStore.Client.CreateAsync(
-                        CloudEmail, CloudPassword);
+                        CloudEmail, CloudPassword, CancellationToken.None);
                     ShowSuccess("Your cloud is ready. Write down the recovery key now: it is shown only this once.");
                     break;
                 case 2:
                     await CloudStore.Client.RecoverAsync(CloudEmail,
-                        CloudRecoveryInput, CloudPassword);
+                        CloudRecoveryInput, CloudPassword, CancellationToken.None);
                     ShowSuccess("Your new password is set, and you are signed in.");
                     break;
                 default:
-                    await CloudStore.Client.SignInAsync(CloudEmail, CloudPassword);
+                    await CloudStore.Client.SignInAsync(CloudEmail, CloudPassword, CancellationToken.None);
                     ShowSuccess("Signed in to your cloud as " + CloudStore.Client.Email + ".");
                     break;
             }
@@ -290,7 +289,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     private async Task LoadCloudListAsync()
     {
-        var listing = await CloudStore.Client.ListAsync();
+        var listing = await CloudStore.Client.ListAsync(CancellationToken.None);
         CloudVersions.Clear();
         foreach (var entry in listing.Versions) CloudVersions.Add(new CloudRow(entry));
         // A zero quota shows 0 rather than dividing by zero. Use over quota is capped at 1, so 150
@@ -330,12 +329,19 @@ public sealed partial class MainViewModel : ObservableObject
             Environment.MachineName, label);
         await RunCloudAsync("Encrypting and saving…", async () =>
         {
-            await CloudStore.Client.SaveAsync(_contacts, summary);
-            ShowSuccess("Saved " + FileRow.Count(_contacts.Count, "contact", "contacts")
-                + " to your cloud.");
+            // A snapshot is taken so the save does not see contacts added or removed while it uploads.
+            var contacts = _contacts.ToList();
+            var entry = await CloudStore.Client.SaveAsync(
+                contacts, summary, new Progress<double>(p => CloudProgress = p), CancellationToken.None);
+
+            LastCloudSave = "Last saved " + new CloudRow(entry).When;
+            CloudLabel = string.Empty;
+            await LoadCloudListAsync();
+
+            ShowSuccess("Saved to your cloud and checked: " + FileRow.Count(contacts.Count, "contact", "contacts") + ", encrypted on this PC.");
+            MarkSaved();
             // The animation plays only after the save call returns, never on a failed save.
             CloudSavedAnimation?.Invoke();
-            await LoadCloudListAsync();
         });
     }
 
@@ -355,16 +361,28 @@ public sealed partial class MainViewModel : ObservableObject
             "Add them")) return;
         await RunCloudAsync("Downloading and decrypting…", async () =>
         {
-            (_, var incoming) = await CloudStore.Client.OpenVersionAsync(row.Entry.Id);
+            var contacts = await CloudStore.Client.OpenAsync(
+                row.Entry.Id, new Progress<double>(p => CloudProgress = p), CancellationToken.None);
+
+            // Colons and slashes from the time in the title are swapped out so the name reads as a
+            // plain file name.
+            var name = ("My cloud · " + row.Title + ".vcf").Replace(':', '.').Replace('/', '-');
+            foreach (var contact in contacts)
+            {
+                // Only the file name changes; each contact keeps its index and version from the save.
+                contact.Origin = new ContactOrigin(name, contact.Origin.Index, contact.Origin.Version);
+            }
+
             // The undo entry is pushed only after download and decryption succeed, so a failed
             // open leaves no empty undo step.
-            PushUndo("add from cloud");
-            // Only contacts that Merging.AddNew reports as added are counted in the message.
-            var added = Merging.AddNew(incoming, _contacts);
-            Changed();
-            Freshen();
-            ShowSuccess(FileRow.Count(added.Count, "contact", "contacts")
-                + " added from your cloud.");
+            PushUndo("open " + row.Title + " from your cloud");
+            Files.Add(new FileRow(new LoadResult { Path = name, Kind = FileKind.VCard, Contacts = contacts, Bytes = row.Entry.Size }, null));
+            _contacts.AddRange(contacts);
+            OnFilesChanged();
+            Reanalyse();
+
+            ShowSuccess("Opened " + FileRow.Count(contacts.Count, "contact", "contacts") + " from your cloud.");
+            Section = Section.Home;
         });
     }
 
@@ -378,7 +396,7 @@ public sealed partial class MainViewModel : ObservableObject
                 "Delete it"))) return;
         await RunCloudAsync("Deleting…", async () =>
         {
-            await CloudStore.Client.DeleteVersionAsync(row.Entry.Id);
+            await CloudStore.Client.DeleteVersionAsync(row.Entry.Id, CancellationToken.None);
             // The list is reloaded so the deleted row disappears and the used space updates.
             await LoadCloudListAsync();
             ShowInfo("That version was deleted from your cloud.");

@@ -150,7 +150,7 @@ public sealed partial class MainViewModel : ObservableObject
         ContactFilter.Duplicates => Has(c, ProblemKind.Duplicate),
         ContactFilter.MissingCode => Has(c, ProblemKind.MissingCountryCode),
         ContactFilter.Invalid => Has(c, ProblemKind.InvalidNumber),
-        ContactFilter.NoName => Has(c, ProblemKind.NoName) || Has(c, ProblemKind.NumberAsName),
+        ContactFilter.NoName => Has(c, ProblemKind.NoName),
         ContactFilter.Repaired => Has(c, ProblemKind.Repaired),
         ContactFilter.WithPhoto => c.Photo is not null,
         _ => true,
@@ -175,9 +175,9 @@ public sealed partial class MainViewModel : ObservableObject
         bool Hit(string? text) =>
             !string.IsNullOrEmpty(text) && cmp.IndexOf(text, query, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0;
         return Hit(c.DisplayName) || Hit(c.ComposedName) || Hit(c.Organization) || Hit(c.Title) || Hit(c.Nickname) || Hit(c.Note)
-            || c.Emails.Any(e => Hit(e.Address))
+            || c.Emails.Any(e => Hit(e.Value))
             || c.Categories.Any(Hit)
-            || c.Addresses.Any(a => Hit(a.Street) || Hit(a.City) || Hit(a.PostalCode) || Hit(a.Country));
+            || c.Addresses.Any(a => Hit(a.Street) || Hit(a.Locality) || Hit(a.PostalCode) || Hit(a.Country));
     }
 
     internal void RebuildRows()
@@ -213,7 +213,7 @@ public sealed partial class MainViewModel : ObservableObject
             // Chip counts are taken over the whole book, ignoring the search text and the current
             // filter, so each chip shows how many contacts it would show by itself.
             var count = _contacts.Count(c => Passes(c, filter));
-            return new FilterChip(filter, label, glyph, tone, count, total);
+            return new FilterChip(filter, label, count, glyph, tone, (double)count / total);
         }
 
         var chips = new List<FilterChip>

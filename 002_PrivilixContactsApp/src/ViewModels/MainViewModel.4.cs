@@ -102,7 +102,7 @@ public sealed partial class MainViewModel : ObservableObject
         IsAnalysing = false;
         RebuildRows();
         RebuildClean();
-        RefreshHomeSearch(keepPosition: true);
+        RefreshHomeSearch(now: true);
         RebuildCharts();
         OnPropertyChanged(nameof(ProblemTotal));
         OnPropertyChanged(nameof(CleanNavDetail));
@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject
             using JsonDocument doc = JsonDocument.Parse(File.ReadAllText(SettingsPath));
             // Only the numbers 1 and 2 pick a theme; a missing value, a non-number or any other
             // number returns null.
-            if (doc.RootElement.TryGetProperty("theme", out JsonElement theme) && theme.ValueKind == JsonValueKind.Number)
+            if (doc.RootElement.TryGetProperty("ThemeIndex", out JsonElement theme) && theme.ValueKind == JsonValueKind.Number)
             {
                 return theme.GetInt32() switch
                 {
@@ -330,8 +330,8 @@ public sealed partial class MainViewModel : ObservableObject
     private NumberStyle Style => NumberStyleIndex switch
     {
         1 => NumberStyle.International,
-        2 => NumberStyle.PlusDigits,
-        _ => NumberStyle.AsIs,
+        2 => NumberStyle.E164,
+        _ => NumberStyle.AsSaved,
     };
 
     /// <summary>

@@ -24,10 +24,10 @@ public sealed partial class MainViewModel : ObservableObject
         // the part size.
         return SplitIndex switch
         {
-            1 => Splitter.Split(contacts, SplitMode.BySize, (int)size, DefaultRegion),
+            1 => Splitter.Split(contacts, SplitMode.ByCount, (int)size, DefaultRegion),
             2 => Splitter.Split(contacts, SplitMode.ByCountry, 0, DefaultRegion),
             3 => Splitter.Split(contacts, SplitMode.ByNetwork, 0, DefaultRegion),
-            4 => Splitter.Split(contacts, SplitMode.ByName, 0, DefaultRegion),
+            4 => Splitter.Split(contacts, SplitMode.ByFirstLetter, 0, DefaultRegion),
             _ => [("all", contacts)],
         };
     }
@@ -58,7 +58,7 @@ public sealed partial class MainViewModel : ObservableObject
                 if (lines[i].StartsWith("PHOTO", StringComparison.Ordinal))
                 {
                     int end = i + 1;
-                    while (end < lines.Count && (lines[end].StartsWith(' ') || lines[end].Length == 0 && Target.Version == VCardVersion.V2_1)) end++;
+                    while (end < lines.Count && (lines[end].StartsWith(' ') || lines[end].Length == 0 && Target.Version == VCardVersion.V21)) end++;
                     // The preview keeps at most 48 characters of the PHOTO line and names the
                     // picture's size instead of showing the encoded data. A contact without a
                     // photo shows a size of 0.
@@ -91,7 +91,7 @@ public sealed partial class MainViewModel : ObservableObject
     {
         ExportFormat.GoogleCsv => TableLayout.Google,
         ExportFormat.OutlookCsv => TableLayout.Outlook,
-        _ => TableLayout.Generic,
+        _ => TableLayout.Studio,
     };
 
     [RelayCommand]
@@ -204,7 +204,7 @@ public sealed partial class MainViewModel : ObservableObject
             case ExportFormat.Excel:
                 // Excel always uses the generic layout, whatever the target; CSV targets use their
                 // own.
-                ContactFile.SaveExcel(path, ContactTable.ToRows(contacts, TableLayout.Generic, Style, DefaultRegion));
+                ContactFile.SaveExcel(path, ContactTable.ToRows(contacts, TableLayout.Studio, Style, DefaultRegion));
                 return string.Empty;
             default:
                 ContactFile.SaveCsv(path, ContactTable.ToRows(contacts, Layout(target), Style, DefaultRegion), ',');
@@ -223,7 +223,7 @@ public sealed partial class MainViewModel : ObservableObject
     private void ShowLastExport() { if (LastExportPath is not null) Services.Shell.ShowInFolder(LastExportPath); }
 
     /// <summary>The vCard text one contact would be saved as, to show as a QR code.</summary>
-    public string QrText(Contact contact) => VCardWriter.WriteOne(contact, new(VCardVersion.V3_0)
+    public string QrText(Contact contact) => VCardWriter.WriteOne(contact, new(VCardVersion.V30)
     {
         IncludePhotos = false,
         IncludeExtras = false,

@@ -11,9 +11,6 @@ using Privilix.Contacts.Analysis;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.Views;
 using Privilix.Contacts.Cleaning;
-using Privilix.Contacts.Formats;
-using Privilix.Contacts.Merge;
-using Privilix.Contacts.Migration;
 using Privilix.Contacts.Model;
 using Privilix.Contacts.Phones;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -36,7 +33,7 @@ public sealed partial class MainViewModel : ObservableObject
         get
         {
             var numbers = _selected.Sum(c => c.Phones.Count);
-            var flagged = _selected.Count(c => _problemsByContact.TryGetValue(c, out var k) && k.Any(k => k != ProblemKind.Unsaveable));
+            var flagged = _selected.Count(c => _problemsByContact.TryGetValue(c, out var k) && k.Any(k => k != ProblemKind.Repaired));
             var parts = new List<string> { FileRow.Count(numbers, "number", "numbers") };
             if (flagged > 0) parts.Add(flagged.ToString("N0", CultureInfo.CurrentCulture) + " with something to fix");
             return string.Join(" · ", parts);
@@ -106,17 +103,10 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Whether the contact has anything in the shown view that needs her eyes, ignoring what cannot be saved.</summary>
     private bool HasOpenProblem(Contact c) =>
-        _problemsByContact.TryGetValue(c, out var kinds) && kinds.Any(k => k != ProblemKind.Unsaveable);
+        _problemsByContact.TryGetValue(c, out var kinds) && kinds.Any(k => k != ProblemKind.Repaired);
 
     [ObservableProperty]
     private int _sortIndex;
-
-    partial void OnSortIndexChanged(int value)
-    {
-        ApplySort(value);
-        ContactsView.Refresh();
-        PoolView.Refresh();
-    }
 
     /// <summary>Looks at the search again. With <paramref name="now"/> false it waits until the screen is asked for, because this runs on every keystroke and thinking about everything a keystroke changes is what made typing feel slow; by default it does it there and then, for the buttons that only exist because of a search.</summary>
     private void RefreshHomeSearch(bool now = true)
@@ -133,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var cmp = CultureInfo.CurrentCulture.CompareInfo;
             var name = StringComparer.Create(CultureInfo.CurrentCulture, CompareOptions.IgnoreCase);
-            _homeScope = _contacts.Where(c => cmp.IndexOf(c.CopyName(name), query, CompareOptions.IgnoreCase) >= 0).ToList();
+            _homeScope = _contacts.Where(c => cmp.IndexOf(c.DisplayName, query, CompareOptions.IgnoreCase) >= 0).ToList();
             var empty = new HashSet<ProblemKind>();
             HomeMatchCount = _homeScope.Count;
             // Only the six the list will show, picked in one pass rather than sorting them all.
@@ -151,7 +141,7 @@ public sealed partial class MainViewModel : ObservableObject
                 // the list never holds more than six items between iterations.
                 if (best.Count > 6) best.RemoveAt(best.Count - 1);
             }
-            HomeResults = best.Select(b => new ContactRow(b.c, b.c.CopyName(name), empty)).ToList();
+            HomeResults = best.Select(b => new ContactRow(b.c, empty)).ToList();
         }
         foreach (var p in new[] { nameof(HasHomeQuery), nameof(HomeNoMatch), nameof(HomeHasMatches), nameof(HomeHasMore), nameof(HomeResultsLine), nameof(HomeShowAllText), nameof(HomeSearchHint), nameof(ShowHomeDashboard) })
             OnPropertyChanged(p);
@@ -210,10 +200,10 @@ public sealed partial class MainViewModel : ObservableObject
             var problems = _problems.Where(p => _homeScopeSet.Contains(p.Contact)).ToList();
             _homeStats = ContactStats.Compute(_scopeContacts, DefaultRegion, groups, problems);
             _scopeSure = groups.Where(g => g.Sure).ToList();
-            _scopeHasProblems = problems.Any(p => p.Kind != ProblemKind.Unsaveable);
+            _scopeHasProblems = problems.Any(p => p.Kind != ProblemKind.Repaired);
             // Fixable means a certain duplicate or a problem kind that the one-click fix handles;
             // other problems raise ScopeHasProblems without making HomeCanFix true.
-            _scopeHasFixable = _scopeSure.Count > 0 || problems.Any(p => p.Kind is ProblemKind.WrongLabel or ProblemKind.CodeMissing or ProblemKind.MissingNumber);
+            _scopeHasFixable = _scopeSure.Count > 0 || problems.Any(p => p.Kind is ProblemKind.MissingCountryCode or ProblemKind.RepeatedNumber or ProblemKind.Empty);
         }
         // These names cover everything the scoped dashboard binds to; a new Home property that
         // depends on the scope has to be added here or it will show stale values.

@@ -125,7 +125,7 @@ public sealed partial class MainViewModel : ObservableObject
         PushUndo("merge " + FileRow.Count(chosen.Count, "contact", "contacts"));
         // A group made by hand from the selection, so the merge uses the same path as a found
         // duplicate; afterwards only the merged contact stays selected.
-        var group = new DuplicateGroup(chosen, new HashSet<MatchReason> { MatchReason.SameExtraDetail });
+        var group = new DuplicateGroup(chosen, new HashSet<MatchReason>());
         Fixes.ApplyMerge(_contacts, group);
         _selected.Clear();
         _selected.Add(group.Proposed);
@@ -279,11 +279,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _checkForUpdates;
     [ObservableProperty] private bool _autoUpdate;
     [ObservableProperty] private bool _isUpdateAvailable;
-    [ObservableProperty] private string? _updateBannerTitle;
     [ObservableProperty] private string? _updateBannerText;
-    [ObservableProperty] private string? _updateEyebrow;
-    [ObservableProperty] private string? _updateSizeText;
-    [ObservableProperty] private string? _updateLaterText;
     public bool UpdateNeedsConsent => !Updater.IsPerUser;
     [ObservableProperty] private string? _updateActionText;
     [ObservableProperty] private bool _isUpdating;

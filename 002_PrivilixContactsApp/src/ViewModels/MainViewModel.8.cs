@@ -5,12 +5,7 @@ using System.Text.Json;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.Views;
 using Privilix.Contacts.Cloud;
-using Privilix.Contacts.Cloud.Sync;
-using Privilix.Contacts.Csv;
-using Privilix.Contacts.Icloud;
 using Privilix.Contacts.Model;
-using Privilix.Contacts.Outlook;
-using Privilix.Contacts.Pdf;
 using Privilix.Contacts.Phones;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -221,10 +216,6 @@ public sealed partial class MainViewModel : ObservableObject
     private void DismissUpdate() => IsUpdateAvailable = false;
 
     // ===================================================================  settings (file + window)
-
-    private static readonly string SettingsPath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-        "BelviRa", "Privilix.Contacts", "settings.json");
 
     public void LoadSettingsNow() => LoadSettings();
 

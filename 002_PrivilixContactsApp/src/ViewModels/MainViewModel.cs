@@ -41,12 +41,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     public const string RecommendedUpdatesText = "Recommended: on, and Install by itself. New versions download in the background and install when you close the app, never while a file is being saved; you are told what changed.";
     public const string RecommendedErrorReportsText = "Recommended: on. Errors get fixed without you having to describe them; a report never holds file names, folders, pictures or your name.";
-    private UpdateManifest? _update;
-    private string? _readyInstaller;
     private bool _loadingSettings;
     private bool _checking;
-    private string? _pendingVersion;
-    private string? _pendingNotes;
     private int _openCount;
     private bool _isLoading;
     public bool HasDuplicates => DuplicateCards.Count > 0;
@@ -72,11 +68,11 @@ public sealed partial class MainViewModel : ObservableObject
     private bool _autoInstall;
 
     /// <summary>
-    /// Cards for AsMeNoPhone don't make the book count as having problems, so IsAllClean can be
+    /// Cards for Repaired don't make the book count as having problems, so IsAllClean can be
     /// true while that card shows.
     /// </summary>
-    public bool HasProblems => ProblemCards.Any(p => p.Kind != ProblemKind.AsMeNoPhone);
-    public bool HasFixable => ProblemCards.Any(p => p.Kind != ProblemKind.AsMeNoPhone && p.FixLabel != null);
+    public bool HasProblems => ProblemCards.Any(p => p.Kind != ProblemKind.Repaired);
+    public bool HasFixable => ProblemCards.Any(p => p.Kind != ProblemKind.Repaired && p.FixLabel != null);
     public bool IsAllClean => HasContacts && !HasProblems;
     // The sure duplicates the merge changes; the rest are shown and left alone.
     private List<DuplicateGroup> SureGroups() => [.. _duplicates.Where(g => g.Sure && !_notSame.Contains(Key(g)))];
@@ -111,9 +107,9 @@ public sealed partial class MainViewModel : ObservableObject
     {
         ProblemCards.Clear();
         // This order is the order the cards appear in; a kind with a count of zero gets no card.
-        foreach (var kind in new[] { ProblemKind.Duplicates, ProblemKind.NoCountryCode, ProblemKind.Invalid, ProblemKind.DoubleNumber, ProblemKind.Empty, ProblemKind.Incomplete, ProblemKind.MessageOnly, ProblemKind.FromSocialOnly, ProblemKind.AsMeNoPhone })
+        foreach (var kind in Enum.GetValues<ProblemKind>())
         {
-            var n = kind == ProblemKind.Duplicates
+            var n = kind == ProblemKind.Duplicate
                 ? _duplicates.Count(g => !_notSame.Contains(Key(g)))
                 : _problems.Where(p => p.Kind == kind).Select(p => p.Contact).Distinct().Count();
             if (n > 0) { ProblemCards.Add(new ProblemCard(kind, n, DefaultRegion)); }
@@ -146,10 +142,10 @@ public sealed partial class MainViewModel : ObservableObject
         if (card is null || card.FixLabel is null) { return; }
         switch (card.Kind)
         {
-            case ProblemKind.Duplicates:
+            case ProblemKind.Duplicate:
                 MergeAllSure();
                 break;
-            case ProblemKind.NoCountryCode:
+            case ProblemKind.MissingCountryCode:
                 // The undo point is taken before the change, so undo brings back the contacts as
                 // they were before this fix.
                 PushUndo("add the country code");
@@ -157,7 +153,7 @@ public sealed partial class MainViewModel : ObservableObject
                 Changed();
                 ShowSuccess($"+{PhoneAnalyzer.CallingCode(DefaultRegion)} was added to {FileRow.Count(added, "number", "numbers")}. They now work from any country and in WhatsApp.");
                 break;
-            case ProblemKind.DoubleNumber:
+            case ProblemKind.RepeatedNumber:
                 PushUndo("keep each number once");
                 var removed = Fixes.RemoveRepeatedNumbers(_contacts, DefaultRegion);
                 Changed();

@@ -43,13 +43,13 @@ public sealed class ProblemCard
 	public String Glyph => Kind switch
 	{
 		ProblemKind.Duplicate => "\uE8C8",
-		ProblemKind.MissingCode => "\uE909",
-		ProblemKind.Invalid => "\uE7BA",
-		ProblemKind.DuplicateNumber => "\uE8C8",
+		ProblemKind.MissingCountryCode => "\uE909",
+		ProblemKind.InvalidNumber => "\uE7BA",
+		ProblemKind.RepeatedNumber => "\uE8C8",
 		ProblemKind.Empty => "\uE74D",
 		ProblemKind.NoName => "\uE77B",
 		ProblemKind.NoNumber => "\uE717",
-		ProblemKind.NameLost => "\uE897",
+		ProblemKind.LostName => "\uE897",
 		ProblemKind.Repaired => "\uE73E",
 		_ => "\uE946",
 	};
@@ -57,14 +57,14 @@ public sealed class ProblemCard
 	public Brush Ink => Kind switch
 	{
 		ProblemKind.Repaired => ViewModels.Ink.Res("XgGreenBrush"),
-		ProblemKind.Invalid or ProblemKind.Empty or ProblemKind.NameLost => ViewModels.Ink.Res("XgMaroonBrush"),
+		ProblemKind.InvalidNumber or ProblemKind.Empty or ProblemKind.LostName => ViewModels.Ink.Res("XgMaroonBrush"),
 		_ => ViewModels.Ink.Res("XgIndigoBrush"),
 	};
 
 	public Brush Soft => Kind switch
 	{
 		ProblemKind.Repaired => ViewModels.Ink.Res("XgGreenSoftBrush"),
-		ProblemKind.Invalid or ProblemKind.Empty or ProblemKind.NameLost => ViewModels.Ink.Res("XgMaroonSoftBrush"),
+		ProblemKind.InvalidNumber or ProblemKind.Empty or ProblemKind.LostName => ViewModels.Ink.Res("XgMaroonSoftBrush"),
 		_ => ViewModels.Ink.Res("XgIndigoSoftBrush"),
 	};
 
@@ -74,8 +74,8 @@ public sealed class ProblemCard
 	public ContactFilter Filter => Kind switch
 	{
 		ProblemKind.Duplicate => ContactFilter.Duplicates,
-		ProblemKind.MissingCode => ContactFilter.MissingCode,
-		ProblemKind.Invalid => ContactFilter.Invalid,
+		ProblemKind.MissingCountryCode => ContactFilter.MissingCode,
+		ProblemKind.InvalidNumber => ContactFilter.Invalid,
 		ProblemKind.NoName => ContactFilter.NoName,
 		ProblemKind.Repaired => ContactFilter.Repaired,
 		_ => ContactFilter.Problems,

@@ -35,7 +35,7 @@ public sealed partial class ContactsView
     public MainViewModel ViewModel => App.ViewModel;
 
     /// <summary>Staggers the blocks in on arriving.</summary>
-    public void PlayEntrance() => Motion.Stagger(Body!, stepMs: 60);
+    public void PlayEntrance() => Motion.Stagger(Body!, ms: 60);
 
     /// <summary>Puts the caret in the search box, so typing a name just
     /// works.</summary>
@@ -80,7 +80,7 @@ public sealed partial class ContactsView
         if (show)
         {
             ActionBar!.Visibility = Visibility.Visible;
-            Motion.Enter(ActionBar, delayMs: 0, drop: 40);
+            Motion.Enter(ActionBar, delay: 0, y: 40);
         }
         else
         {

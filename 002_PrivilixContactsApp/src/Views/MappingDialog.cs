@@ -27,17 +27,17 @@ public static class MappingDialog
     /// </summary>
     private static readonly (Field F, string T)[] Choices =
     {
-        (Field.Ignore, "Leave out"), (Field.FormattedName, "Shown name"),
+        (Field.Ignore, "Leave out"), (Field.FullName, "Shown name"),
         (Field.FirstName, "First name"), (Field.MiddleName, "Middle name"),
-        (Field.LastName, "Last name"), (Field.NamePrefix, "Title before the name"),
-        (Field.NameSuffix, "After the name"), (Field.Nickname, "Nickname"),
-        (Field.Phone, "Phone number"), (Field.PhoneType, "Label of the number before"),
-        (Field.Email, "Email"), (Field.EmailType, "Label of the email before"),
+        (Field.LastName, "Last name"), (Field.Prefix, "Title before the name"),
+        (Field.Suffix, "After the name"), (Field.Nickname, "Nickname"),
+        (Field.Phone, "Phone number"), (Field.PhoneLabel, "Label of the number before"),
+        (Field.Email, "Email"), (Field.EmailLabel, "Label of the email before"),
         (Field.Organization, "Organisation"), (Field.Department, "Department"),
         (Field.JobTitle, "Job title"), (Field.Birthday, "Birthday"),
         (Field.Street, "Street"), (Field.City, "City"), (Field.Region, "State or region"),
         (Field.PostalCode, "Postcode"), (Field.Country, "Country"),
-        (Field.PoBox, "PO box"), (Field.Address, "Whole address"), (Field.Website, "Website"),
+        (Field.PoBox, "PO box"), (Field.AddressLine, "Whole address"), (Field.Website, "Website"),
         (Field.Groups, "Groups"), (Field.Notes, "Note"),
     };
 
