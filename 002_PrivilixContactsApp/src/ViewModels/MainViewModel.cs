@@ -20,7 +20,7 @@ public sealed partial class MainViewModel : ObservableObject
     private readonly DispatcherQueue _ui;
     private int _analysisVersion;
 
-    private Section _section;
+    [ObservableProperty] private Section _section;
 
     private bool _regionChosen;
     private bool _askingRegion;
