@@ -32,6 +32,12 @@ public sealed partial class HomeView : UserControl
         BuildArt();
         BuildPhones();
         ViewModel.PropertyChanged += OnViewModelChanged;
+        // The tour overlay lives on this page, so asking for it brings Home up.
+        ViewModel.TourRequested += () =>
+        {
+            ViewModel.Section = Section.Home;
+            Motion.Enter(Tour);
+        };
     }
 
     public MainViewModel ViewModel => App.ViewModel;
