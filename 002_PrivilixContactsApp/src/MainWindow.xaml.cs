@@ -5,6 +5,8 @@ using Privilix.Contacts.App.ViewModels;
 using Privilix.Contacts.App.Views;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Windows.System;
 
 namespace Privilix.Contacts.App;
 
@@ -29,6 +31,16 @@ public sealed partial class MainWindow : Window
 
         ViewModel.PropertyChanged += OnViewModelChanged;
         Steps.StepClicked += step => ViewModel.GoStepCommand.Execute(step);
+        // Ctrl+F puts the caret in the search box of the page that has one.
+        var find = new KeyboardAccelerator { Key = VirtualKey.F, Modifiers = VirtualKeyModifiers.Control };
+        find.Invoked += (_, e) =>
+        {
+            if (Page.Content is HomeView home) home.FocusSearch();
+            else if (Page.Content is ContactsView contacts) contacts.FocusSearch();
+            else return;
+            e.Handled = true;
+        };
+        Root.KeyboardAccelerators.Add(find);
         Root.Loaded += (_, _) =>
         {
             ViewModel.RestoreCloud();
