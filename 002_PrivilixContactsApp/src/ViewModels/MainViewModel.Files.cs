@@ -102,7 +102,8 @@ public sealed partial class MainViewModel
     private async Task OfferRegionAsync()
     {
         if (_regionChosen || _askingRegion || ConfirmAsync is null) return;
-        var suggestion = Recommended;
+        // Read afresh: the files just added are not analysed yet.
+        var suggestion = SuggestRegion();
         if (!suggestion.IsClear || suggestion.Region == DefaultRegion) return;
         var country = PhoneAnalyzer.CountryName(suggestion.Region);
         _askingRegion = true;

@@ -68,8 +68,27 @@ public sealed partial class MainViewModel
         }
     }
 
-    /// <summary>The region the international numbers in the list point to, when they point clearly.</summary>
-    private RegionSuggestion Recommended => PhoneAnalyzer.SuggestRegion(_contacts.SelectMany(c => c.Phones).Select(p => p.Value));
+    private RegionSuggestion? _recommended;
+    private int _recommendedVersion = -1;
+
+    /// <summary>
+    /// The region the international numbers in the list point to, read once per analysis, since
+    /// both region lines ask for it.
+    /// </summary>
+    private RegionSuggestion Recommended
+    {
+        get
+        {
+            if (_recommended is null || _recommendedVersion != _analysisVersion)
+            {
+                _recommended = SuggestRegion();
+                _recommendedVersion = _analysisVersion;
+            }
+            return _recommended;
+        }
+    }
+
+    private RegionSuggestion SuggestRegion() => PhoneAnalyzer.SuggestRegion(_contacts.SelectMany(c => c.Phones).Select(p => p.Value));
 
     public bool RegionIsRecommended => Recommended is not { IsClear: true } r || r.Region == DefaultRegion;
 
