@@ -74,6 +74,8 @@ public class FilesAndReportsTests
 
         Assert.Equal("Could not open <file .vcf> for <email>, <number> on <name>.\nSaved to <folder> by <name>, annual run 12345",
                      ErrorScrubber.Scrub(text, "anna", "ANNA-PC"));
+        Assert.Equal("Could not find file '<file .vcf>'.",
+                     ErrorScrubber.Scrub(@"Could not find file 'C:\Users\annlee\Documents\Kontakte\Maria Muster.vcf'.", "annlee", "ANN-LAPTOP"));
         Assert.Equal(string.Empty, ErrorScrubber.Scrub(""));
     }
 

@@ -31,7 +31,7 @@ public class VCardTests
             "X-CUSTOM-FIELD:kept\r\n" +
             "PHOTO;ENCODING=BASE64;PNG:\r\n " + photo[..12] + "\r\n " + photo[12..] + "\r\n\r\n" +
             "END:VCARD\r\n" +
-            "BEGIN:VCARD\r\nVERSION:2.1\r\nFN:Second\r\nTEL:12345678\r\nEND:VCARD\r\n";
+            "BEGIN:VCARD\r\nVERSION:2.1\r\nFN:Second\r\nNO COLON HERE\r\nTEL:12345678\r\nEND:VCARD\r\n";
 
         var result = ContactFile.Load(TempFile("phone.vcf", Encoding.ASCII.GetBytes(text)));
 
@@ -59,6 +59,7 @@ public class VCardTests
         Assert.Equal(2, report.Decoded);
         Assert.Equal(1, report.DecodedContacts);
         Assert.Equal(VCardVersion.V21, report.MainVersion);
+        Assert.Equal("Line 19 has no ':' and was skipped.", Assert.Single(report.Warnings));
     }
 
     [Fact]

@@ -97,7 +97,7 @@ public static partial class ErrorScrubber
     }
 
     // A path starts at a drive or a UNC share, not at any word in the middle.
-    [GeneratedRegex(@"(?:[A-Za-z]:|\\\\[^\\\s""'<>|*?]+\\[^\\\s""'<>|*?]+)\\(?:[^\\\r\n""'<>|*?:]+\\)*(?:[^\\\r\n""'<>|*?:]*?(?<ext>\.[A-Za-z0-9]{1,8})(?=$|[\s"",;:)\]>]|\.(?:\s|$)))?",
+    [GeneratedRegex(@"(?:[A-Za-z]:|\\\\[^\\\s""'<>|*?]+\\[^\\\s""'<>|*?]+)\\(?:[^\\\r\n""'<>|*?:]+\\)*(?:[^\\\r\n""'<>|*?:]*?(?<ext>\.[A-Za-z0-9]{1,8})(?=$|[\s"",;:)\]>']|\.(?:\s|$)))?",
         RegexOptions.CultureInvariant)]
     private static partial Regex PathRegex();
 

@@ -736,11 +736,14 @@ public static class VCardReader
         private readonly byte[] _bytes = bytes;
         private int _pos;
         private byte[]? _pending;
+        private int _read;
+        /// <summary>The physical line where the logical line last returned by <see cref="Next"/> starts.</summary>
         public int LineNumber { get; private set; }
 
         public byte[]? Next()
         {
             var line = _pending ?? ReadPhysical();
+            LineNumber = _read;
             _pending = null;
             if (line is null)
             {
@@ -791,7 +794,7 @@ public static class VCardReader
             {
                 length--;
             }
-            LineNumber++;
+            _read++;
             return _bytes[start..length];
         }
     }
