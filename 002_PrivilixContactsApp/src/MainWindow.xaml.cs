@@ -46,6 +46,7 @@ public sealed partial class MainWindow : Window
             ViewModel.RestoreCloud();
             ViewModel.CheckLastRun();
             ViewModel.StartUpdateCheck();
+            _ = ErrorReporter.SendAsync();
         };
         Closed += (_, _) =>
         {
@@ -57,8 +58,8 @@ public sealed partial class MainWindow : Window
 
     public MainViewModel ViewModel => App.ViewModel;
 
-    /// <summary>Opens the files named on the command line once the window is up.</summary>
-    public void OpenAtStart(List<string> paths) => _ = ViewModel.OpenPathsAsync(paths);
+    /// <summary>Opens the files named on the command line once the window is up: their dialogs need Root's XamlRoot, set when Root has loaded.</summary>
+    public void OpenAtStart(List<string> paths) => Root.Loaded += (_, _) => _ = ViewModel.OpenPathsAsync(paths);
 
     private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
     {

@@ -22,6 +22,8 @@ public sealed class RingGauge : UserControl
     public RingGauge()
     {
         Content = new Grid { Children = { _track, _arc, _text } };
+        // The size it takes where a page sets none; a page's Width and Height replace it.
+        Width = Height = 120;
         SizeChanged += (_, _) => Draw();
         Loaded += (_, _) => Draw();
         ActualThemeChanged += (_, _) => Draw();

@@ -93,8 +93,8 @@ public static class ErrorReporter
         _ = SendAsync();
     }
 
-    /// <summary>Sends what waits in the outbox, one sender at a time; what the server did not take stays for later.</summary>
-    private static async Task SendAsync()
+    /// <summary>Sends what waits in the outbox, one sender at a time, after each report and at start; what the server did not take stays for later.</summary>
+    public static async Task SendAsync()
     {
         if (Interlocked.Exchange(ref _sending, 1) == 1) return;
         try

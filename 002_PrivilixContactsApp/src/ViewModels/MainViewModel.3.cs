@@ -325,7 +325,7 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<CloudRow> CloudVersions { get; } = new();
 
     private readonly List<Contact> _contacts = new();
-    private readonly Stack<(string Label, List<Contact> Snapshot)> _undo = new();
+    private readonly Stack<(string Label, List<Contact> Snapshot, List<FileRow> Files)> _undo = new();
 
     public IReadOnlyList<RegionChoice> RegionChoices { get; } = PhoneAnalyzer.Regions
         .Select(r => new RegionChoice(r.Item1, r.Item2, PhoneAnalyzer.CallingCode(r.Item1)))

@@ -123,7 +123,7 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var cmp = CultureInfo.CurrentCulture.CompareInfo;
             var name = StringComparer.Create(CultureInfo.CurrentCulture, CompareOptions.IgnoreCase);
-            _homeScope = _contacts.Where(c => cmp.IndexOf(c.DisplayName, query, CompareOptions.IgnoreCase) >= 0).ToList();
+            _homeScope = _contacts.Where(c => Matches(c, query)).ToList();
             var empty = new HashSet<ProblemKind>();
             HomeMatchCount = _homeScope.Count;
             // Only the six the list will show, picked in one pass rather than sorting them all.

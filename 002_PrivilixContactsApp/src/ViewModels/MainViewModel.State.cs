@@ -107,10 +107,10 @@ public sealed partial class MainViewModel
     public bool CanUndo => _undo.Count > 0;
     public string UndoText => _undo.TryPeek(out var last) ? "Undo " + last.Label : "Nothing to undo";
 
-    /// <summary>Keeps a copy of the list as it is now, before a change, so Undo can bring it back.</summary>
+    /// <summary>Keeps a copy of the list and of the open files as they are now, before a change, so Undo can bring them back.</summary>
     private void PushUndo(string label)
     {
-        _undo.Push((label, _contacts.Select(c => c.Clone()).ToList()));
+        _undo.Push((label, _contacts.Select(c => c.Clone()).ToList(), [.. Files]));
         if (_undo.Count > UndoDepth)
         {
             // The oldest step falls off the bottom.
@@ -127,6 +127,9 @@ public sealed partial class MainViewModel
         if (!_undo.TryPop(out var step)) return;
         _contacts.Clear();
         _contacts.AddRange(step.Snapshot);
+        Files.Clear();
+        foreach (var file in step.Files) Files.Add(file);
+        OnFilesChanged();
         OnUndoChanged();
         Changed();
         ShowInfo("Undone: " + step.Label + ".");

@@ -31,7 +31,7 @@ public sealed record ConfirmSpec(
     /// themselves; it defaults to 0.
     /// </summary>
     public int More { get; init; }
-    public string Acknowledge { get; init; } = "";
+    public string? Acknowledge { get; init; }
     /// <summary>
     /// Defaults to "Cancel". Like the other members here it is init-only, so it is fixed once the
     /// spec is built.
