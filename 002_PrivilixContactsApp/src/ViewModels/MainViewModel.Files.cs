@@ -134,15 +134,18 @@ public sealed partial class MainViewModel
 
     public bool IsVCard21File(FileRow file) => file.Result.Report?.MainVersion == VCardVersion.V21;
 
-    /// <summary>Closes one file: its contacts still in the list leave with it; Undo brings them back.</summary>
+    /// <summary>
+    /// Closes one file: its contacts still in the list leave with it; Undo brings them back. An edit
+    /// or an undo puts copies in the list, which keep the file's own Origin and the Uid.
+    /// </summary>
     [RelayCommand]
     private void CloseFile(FileRow? row)
     {
         if (row is null) return;
-        var theirs = new HashSet<Contact>(row.Result.Contacts, ReferenceEqualityComparer.Instance);
+        var theirs = row.Result.Contacts.ToLookup(c => c.Uid);
         PushUndo("close " + row.Name);
         Files.Remove(row);
-        _contacts.RemoveAll(theirs.Contains);
+        _contacts.RemoveAll(c => theirs[c.Uid].Any(t => ReferenceEquals(t.Origin, c.Origin)));
         OnFilesChanged();
         Changed();
     }
