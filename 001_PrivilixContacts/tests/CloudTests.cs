@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Privilix.Contacts.Cloud;
@@ -91,6 +93,16 @@ public sealed class CloudTests : IAsyncLifetime
         Assert.Equal(401, gone.Status);
         Assert.Contains("signed out", gone.Message, StringComparison.OrdinalIgnoreCase);
         Assert.Null(client.Session);
+
+        // A server that never answers: the timeout ends the sign-out, and the session is forgotten.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        using var slow = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}"), Timeout = TimeSpan.FromMilliseconds(300) };
+        var stranded = new CloudClient(slow);
+        stranded.Resume(new CloudSessionState("bo@example.com", "token", DateTimeOffset.UtcNow.AddHours(1), new byte[32]));
+        await stranded.SignOutAsync(ct);
+        Assert.Null(stranded.Session);
+        silent.Stop();
     }
 
     [Fact]

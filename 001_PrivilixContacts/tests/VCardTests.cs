@@ -31,7 +31,9 @@ public class VCardTests
             "X-CUSTOM-FIELD:kept\r\n" +
             "PHOTO;ENCODING=BASE64;PNG:\r\n " + photo[..12] + "\r\n " + photo[12..] + "\r\n\r\n" +
             "END:VCARD\r\n" +
-            "BEGIN:VCARD\r\nVERSION:2.1\r\nFN:Second\r\nNO COLON HERE\r\nTEL:12345678\r\nEND:VCARD\r\n";
+            "BEGIN:VCARD\r\nVERSION:2.1\r\nFN:Second\r\nNO COLON HERE\r\nTEL:12345678\r\n" +
+            "TITLE;CHARSET=ISO-8859-1;ENCODING=QUOTED-PRINTABLE:Gesch=C3=A4ftsf=C3=BChrer\r\n" +
+            "NOTE;ENCODING=QUOTED-PRINTABLE:Ring after =\r\nsix, not on Sun\r\n days\r\nEND:VCARD\r\n";
 
         var result = ContactFile.Load(TempFile("phone.vcf", Encoding.ASCII.GetBytes(text)));
 
@@ -51,13 +53,17 @@ public class VCardTests
         var extra = Assert.Single(c.Extras);
         Assert.Equal(("X-CUSTOM-FIELD", "kept"), (extra.Name, extra.Value));
         Assert.Equal(("phone.vcf", 0, VCardVersion.V21), (c.Origin.File, c.Origin.Index, c.Origin.Version));
+        var second = result.Contacts[1];
+        Assert.Equal("Geschäftsführer", second.Title);
+        Assert.Equal("Title: Text declared as iso-8859-1 was really UTF-8", Assert.Single(second.Repairs));
+        Assert.Equal("Ring after six, not on Sundays", second.Note);
 
         var report = result.Report!;
         Assert.Equal(2, report.Contacts);
         Assert.Equal(1, report.Photos);
         Assert.Equal(1, report.UnknownProperties);
-        Assert.Equal(2, report.Decoded);
-        Assert.Equal(1, report.DecodedContacts);
+        Assert.Equal(3, report.Decoded);
+        Assert.Equal(2, report.DecodedContacts);
         Assert.Equal(VCardVersion.V21, report.MainVersion);
         Assert.Equal("Line 19 has no ':' and was skipped.", Assert.Single(report.Warnings));
     }
@@ -110,6 +116,7 @@ public class VCardTests
         c.Addresses.Add(address);
         c.Categories.AddRange(["Friends, close", "Work"]);
         c.Extras.Add(new RawProperty(null, "X-SOCIAL", [], "zoe"));
+        c.Extras.Add(new RawProperty(null, "X-GREETING", [new("ENCODING", "QUOTED-PRINTABLE")], "Grüezi"));
         return c;
     }
 
@@ -139,6 +146,7 @@ public class VCardTests
         Assert.Equal(["Friends, close", "Work"], back.Categories);
         Assert.Equal(Png, back.Photo!.Data);
         Assert.Equal("zoe", Assert.Single(back.Extras, e => e.Name == "X-SOCIAL").Value);
+        Assert.Equal("Grüezi", Assert.Single(back.Extras, e => e.Name == "X-GREETING").Value);
         Assert.Equal(original.Uid, back.Uid);
         if (version == VCardVersion.V21)
         {

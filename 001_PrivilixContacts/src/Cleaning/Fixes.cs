@@ -89,11 +89,12 @@ public static class Fixes
 	{
 		ArgumentNullException.ThrowIfNull(contacts);
 		ArgumentNullException.ThrowIfNull(group);
-		// The position is taken before removal, so it points at the first member's old place.
+		// The position is taken before removal, so it points at the first member's old place; the
+		// members ahead of it are taken off, as they are removed too.
 		var anchor = contacts.FindIndex(c => ReferenceEquals(c, group.Members[0]));
+		anchor -= contacts.Take(anchor).Count(c => group.Members.Any(m => ReferenceEquals(m, c)));
 		contacts.RemoveAll(c => group.Members.Any(m => ReferenceEquals(m, c)));
-		// Removing members ahead of the anchor can leave it past the end; clamping keeps the
-		// insert in range, and a missing first member appends.
+		// Clamping keeps the insert in range, and a missing first member appends.
 		contacts.Insert(Math.Clamp(anchor < 0 ? contacts.Count : anchor, 0, contacts.Count), group.Proposed);
 	}
 }

@@ -180,9 +180,10 @@ public sealed class CloudClient
                 using var request = Authed(HttpMethod.Post, "/v1/cloud/signout");
                 using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
             }
-            catch (HttpRequestException)
+            catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
             {
-                // Best effort: the session is forgotten here either way.
+                // Best effort: the session is forgotten here either way, also when the server is
+                // unreachable or too slow and the client's timeout ends the call.
             }
         }
         // The session is cleared whether or not the server was reached. A server error status does

@@ -65,9 +65,12 @@ public static class TextRepair
         try
         {
             var text = encoding.GetString(bytes);
-            if (encoding is not UTF8Encoding)
+            // A single-byte charset reads any bytes, so non-ASCII bytes that are valid UTF-8 are
+            // taken as UTF-8 that was declared wrongly.
+            if (encoding.IsSingleByte && !IsAscii(bytes) && System.Text.Unicode.Utf8.IsValid(bytes))
             {
-                IsAscii(bytes);
+                note = $"Text declared as {encoding.WebName} was really UTF-8";
+                return Utf8Strict.GetString(bytes);
             }
             return text;
         }

@@ -117,8 +117,8 @@ public static class VCardReader
                 while (value.Length > 0 && value[^1] == (byte)'=' && reader.PeekRaw() is { } next)
                 {
                     // PeekRaw has already buffered the line in _pending, so Next returns that same
-                    // line. Next also appends any space- or tab-folded lines that follow it.
-                    reader.Next();
+                    // line, with any space- or tab-folded lines that follow it appended.
+                    next = reader.Next()!;
                     var joined = new List<byte>(value) { 0x0D, 0x0A };
                     joined.AddRange(next);
                     value = joined.ToArray();
@@ -132,16 +132,18 @@ public static class VCardReader
             // PHOTO and LOGO are binary even without ENCODING.
             if (upper == "PHOTO" || upper == "LOGO" && current.Photo is null)
             {
-                current.Photo = ReadPhoto(value, parameters, isBase64);
-                if (current.Photo is not null)
+                // An image that does not read leaves a photo read before it in place.
+                if (ReadPhoto(value, parameters, isBase64) is { } photo)
                 {
+                    current.Photo = photo;
                     report.Photos++;
                 }
                 continue;
             }
 
-            // PHOTO and LOGO leave the loop before this point, so quoted-printable decoding
-            // applies to text properties only.
+            // PHOTO, and LOGO on a card with no photo yet, leave the loop before this point; a
+            // later LOGO is kept as an extra property. Quoted-printable decoding applies to text
+            // properties only.
             var raw = quoted ? QuotedPrintable.Decode(value) : value;
 
             string valueText;
@@ -362,10 +364,12 @@ public static class VCardReader
 
             default:
             {
-                // CHARSET, ENCODING and value-less type markers are dropped; ENCODING survives only for base64.
+                // CHARSET, ENCODING, bare encoding markers and value-less type markers are dropped;
+                // ENCODING survives only for base64.
                 var kept = parameters.Where(p => !p.Key.Equals("CHARSET", StringComparison.OrdinalIgnoreCase)
                                                  && !p.Key.Equals("ENCODING", StringComparison.OrdinalIgnoreCase)
                                                  && !KnownBareParams.Contains(p.Key)
+                                                 && !(p.Value.Length == 0 && p.Key is "QUOTED-PRINTABLE" or "BASE64" or "B" or "8BIT" or "7BIT")
                                                  || (p.Key.Equals("ENCODING", StringComparison.OrdinalIgnoreCase) && isBase64)).ToList();
                 if (isBase64)
                 {

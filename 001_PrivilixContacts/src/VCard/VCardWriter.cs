@@ -141,7 +141,7 @@ public static partial class VCardWriter
 
         foreach (string u in c.Urls)
         {
-            Line(sb, "URL", Escape(u, v), v);
+            Line(sb, "URL", u, v);
         }
 
         if (c.Categories.Count > 0)
@@ -239,10 +239,14 @@ public static partial class VCardWriter
         {
             if (p.Key.Equals("ENCODING", StringComparison.OrdinalIgnoreCase))
             {
-                // Any ENCODING parameter is rewritten to this version's base64 token, and the
-                // value is then emitted unescaped.
-                encoded = true;
-                head.Append(v == VCardVersion.V21 ? ";ENCODING=BASE64" : ";ENCODING=b");
+                // A base64 ENCODING parameter is rewritten to this version's base64 token, and the
+                // value is then emitted unescaped. Any other encoding is dropped, because the value
+                // is kept decoded and Line encodes it as this version needs.
+                if (p.Value.Equals("b", StringComparison.OrdinalIgnoreCase) || p.Value.Equals("BASE64", StringComparison.OrdinalIgnoreCase))
+                {
+                    encoded = true;
+                    head.Append(v == VCardVersion.V21 ? ";ENCODING=BASE64" : ";ENCODING=b");
+                }
                 continue;
             }
 
