@@ -14,6 +14,9 @@ public partial class App : Application
 
     public static IntPtr WindowHandle => WinRT.Interop.WindowNative.GetWindowHandle(Window);
 
+    /// <summary>Set while this thread writes the first-chance log.</summary>
+    [ThreadStatic] private static bool _inFirstChance;
+
     public App()
     {
         InitializeComponent();
@@ -29,8 +32,11 @@ public partial class App : Application
         if (Environment.GetEnvironmentVariable("XGCONTACTS_TIMING") == "1")
             AppDomain.CurrentDomain.FirstChanceException += (_, e) =>
             {
-                // This handler runs for every thrown exception, including ones thrown inside it;
-                // only IO failures are swallowed here.
+                // This handler runs for every thrown exception, including ones thrown inside it,
+                // so a failed write returns here at once instead of writing again; only IO
+                // failures are swallowed here.
+                if (_inFirstChance) return;
+                _inFirstChance = true;
                 try
                 {
                     System.IO.File.AppendAllText(
@@ -38,6 +44,7 @@ public partial class App : Application
                         $"{DateTime.Now:HH:mm:ss.fff} {e.Exception.GetType().Name}: {e.Exception.Message}{Environment.NewLine}{Environment.StackTrace}{Environment.NewLine}---{Environment.NewLine}");
                 }
                 catch (System.IO.IOException) { }
+                finally { _inFirstChance = false; }
             };
 
         // Marking the exception handled keeps the app running; the log, report and on-screen

@@ -360,7 +360,8 @@ public sealed partial class MainViewModel : ObservableObject
     private void AddCodeToScope()
     {
         EnsureScope();
-        // Unlike the merge, this does not check IsAnalysing.
+        // Like the merge, adding codes while analysis is running would be overwritten when it begins.
+        if (IsAnalysing) return;
         if (_scopeContacts.Count == 0) return;
         PushUndo("add the country code in “" + _scopeQuery + "”");
         var changed = Fixes.AddCountryCode(_scopeContacts, DefaultRegion);

@@ -35,7 +35,7 @@ public sealed partial class MainViewModel : ObservableObject
         [
             nameof(SelectedCount), nameof(HasSelection), nameof(CanMergeSelection),
             nameof(SelectionText), nameof(SelectionDetail), nameof(SelectAllShownText),
-            nameof(ShowSelectAllShown), nameof(SelectedExportText),
+            nameof(ShowSelectAllShown), nameof(SelectedExportText), nameof(SelectedGroupNames),
         ];
         foreach (var name in changed) OnPropertyChanged(name);
     }

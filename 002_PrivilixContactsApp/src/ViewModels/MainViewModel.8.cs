@@ -80,6 +80,9 @@ public sealed partial class MainViewModel : ObservableObject
             // The download runs on a worker thread, but Progress<double> was created here on the
             // UI thread, so its reports still update UpdateStatusText on the UI thread.
             _readyInstaller = await Task.Run(() => Updater.DownloadAsync(manifest, progress));
+            // Autopilot switched off during the download: the plain offer stays, and Update now
+            // uses this installer.
+            if (!AutoUpdate) { Offer(manifest); return; }
 
             // The promise is recorded only after the installer is on disk, so a failed download
             // never leaves a pending version behind.

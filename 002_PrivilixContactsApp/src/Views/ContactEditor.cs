@@ -404,13 +404,20 @@ public static class ContactEditor
                 "PNG picture", ".png");
             if (file is not null)
             {
-                await File.WriteAllBytesAsync(file, qrPng);
-                qrNote.Text = "Saved to " + file + ".";
+                try
+                {
+                    await File.WriteAllBytesAsync(file, qrPng);
+                    qrNote.Text = "Saved to " + file + ".";
+                }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+                {
+                    qrNote.Text = "The picture could not be saved: " + ex.Message;
+                }
             }
         }
 
         showQr.Click += (_, _) => MakeQrCode();
-        // SaveQrAsync is async void, so a failure while writing the file is not caught here.
+        // SaveQrAsync is async void, so a failure while writing the file is caught inside it.
         saveQr.Click += (_, _) => { SaveQrAsync(); };
         body.Children.Add(Section("QR CODE"));
         body.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8,
