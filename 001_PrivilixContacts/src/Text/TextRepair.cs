@@ -64,15 +64,12 @@ public static class TextRepair
         var encoding = declared ?? Utf8Strict;
         try
         {
-            var text = encoding.GetString(bytes);
-            // A single-byte charset reads any bytes, so non-ASCII bytes that are valid UTF-8 are
-            // taken as UTF-8 that was declared wrongly.
-            if (encoding.IsSingleByte && !IsAscii(bytes) && System.Text.Unicode.Utf8.IsValid(bytes))
+            // A single-byte charset reads any bytes, so non-ASCII bytes that are valid UTF-8 go on
+            // to the UTF-8 retry below, as UTF-8 that was declared wrongly.
+            if (!encoding.IsSingleByte || IsAscii(bytes) || !System.Text.Unicode.Utf8.IsValid(bytes))
             {
-                note = $"Text declared as {encoding.WebName} was really UTF-8";
-                return Utf8Strict.GetString(bytes);
+                return encoding.GetString(bytes);
             }
-            return text;
         }
         catch (DecoderFallbackException)
         {

@@ -106,7 +106,7 @@ public static class VCardReader
             // vCard 2.1 writes the encoding as a bare parameter (";QUOTED-PRINTABLE"), while later
             // versions use ENCODING=. Both forms are accepted, and the named form wins when both
             // are present.
-            var encodingName = Param(parameters, "ENCODING") ?? BareParam(parameters, "QUOTED-PRINTABLE", "BASE64", "B", "8BIT", "7BIT");
+            var encodingName = Param(parameters, "ENCODING") ?? BareParam(parameters, EncodingMarkers);
             var quoted = encodingName is not null && (encodingName.Equals("QUOTED-PRINTABLE", StringComparison.OrdinalIgnoreCase) || encodingName.Equals("QP", StringComparison.OrdinalIgnoreCase));
             if (quoted)
             {
@@ -369,7 +369,7 @@ public static class VCardReader
                 var kept = parameters.Where(p => !p.Key.Equals("CHARSET", StringComparison.OrdinalIgnoreCase)
                                                  && !p.Key.Equals("ENCODING", StringComparison.OrdinalIgnoreCase)
                                                  && !KnownBareParams.Contains(p.Key)
-                                                 && !(p.Value.Length == 0 && p.Key is "QUOTED-PRINTABLE" or "BASE64" or "B" or "8BIT" or "7BIT")
+                                                 && !(p.Value.Length == 0 && EncodingMarkers.Contains(p.Key))
                                                  || (p.Key.Equals("ENCODING", StringComparison.OrdinalIgnoreCase) && isBase64)).ToList();
                 if (isBase64)
                 {
@@ -578,7 +578,7 @@ public static class VCardReader
                     }
                 }
             }
-            else if (value.Length == 0 && key != "QUOTED-PRINTABLE" && key != "BASE64" && key != "B" && key != "8BIT" && key != "7BIT" && !key.StartsWith("ENCODING", StringComparison.Ordinal) && !types.Contains(key))
+            else if (value.Length == 0 && !EncodingMarkers.Contains(key) && !key.StartsWith("ENCODING", StringComparison.Ordinal) && !types.Contains(key))
             {
                 // A value-less parameter other than an encoding marker is a TYPE (vCard 2.1: TEL;HOME;CELL).
                 types.Add(key);
@@ -726,6 +726,9 @@ public static class VCardReader
     /// equal and no byte is lost.
     /// </summary>
     private static string Ascii(ReadOnlySpan<byte> bytes) => Encoding.Latin1.GetString(bytes);
+
+    /// <summary>The bare parameters that name an encoding, as vCard 2.1 writes them.</summary>
+    private static readonly string[] EncodingMarkers = ["QUOTED-PRINTABLE", "BASE64", "B", "8BIT", "7BIT"];
 
     private static readonly string[] KnownBareParams = ["PREF", "CELL", "HOME", "WORK", "VOICE", "FAX", "MSG", "PAGER", "BBS", "MODEM", "CAR", "ISDN", "VIDEO", "INTERNET", "X400", "DOM", "INTL", "POSTAL", "PARCEL", "MAIN", "OTHER", "TEXT", "IPHONE", "CUSTOM"];
 
