@@ -62,10 +62,10 @@ public sealed class CloudClient
         // recovery all see the same address.
         email = Normalise(email);
         var salt = RandomNumberGenerator.GetBytes(16);
-        // The password derivation runs 600000 iterations, so it runs off the calling thread. The
+        // The password derivation runs VaultCrypto.Iterations rounds, so it runs off the calling thread. The
         // same count is sent to the server so that sign-in can repeat it.
         var (lockKey, serverAuth) = await Task.Run(
-            () => VaultCrypto.FromPassword(password, salt, 600000), ct).ConfigureAwait(false);
+            () => VaultCrypto.FromPassword(password, salt, VaultCrypto.Iterations), ct).ConfigureAwait(false);
 
         // The vault key is made here and only ever leaves wrapped: once under the password key and
         // once under the recovery key.
@@ -79,7 +79,7 @@ public sealed class CloudClient
         {
             email,
             salt = System.Convert.ToBase64String(salt),
-            iterations = 600000,
+            iterations = VaultCrypto.Iterations,
             auth = System.Convert.ToBase64String(serverAuth),
             rAuth = System.Convert.ToBase64String(rAuth),
             wrappedKey = System.Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
@@ -155,14 +155,14 @@ public sealed class CloudClient
         // and the vault key stay as they were.
         var salt = RandomNumberGenerator.GetBytes(16);
         var (lockKey, serverAuth) = await Task.Run(
-            () => VaultCrypto.FromPassword(newPassword, salt, 600000), ct).ConfigureAwait(false);
+            () => VaultCrypto.FromPassword(newPassword, salt, VaultCrypto.Iterations), ct).ConfigureAwait(false);
         // rAuth is sent again so the reset is authorised by the recovery key, not by a session.
         var answer = await PostAsync<SignInAnswer>("/v1/cloud/recover/reset", new
         {
             email,
             rAuth = auth,
             salt = System.Convert.ToBase64String(salt),
-            iterations = 600000,
+            iterations = VaultCrypto.Iterations,
             auth = System.Convert.ToBase64String(serverAuth),
             wrappedKey = System.Convert.ToBase64String(VaultCrypto.Seal(lockKey, vaultKey, KeyPurpose)),
         }, ct).ConfigureAwait(false);

@@ -34,7 +34,7 @@ public static class VaultCrypto
     /// Split a 64-byte stretch of the password into the check hash and the key that
     /// opens the vault. They are different bytes, and neither reveals the other.
     /// </summary>
-    public static (byte[] CheckHash, byte[] WrapKey) FromPassword(string password, byte[] salt, int iterations)
+    public static (byte[] WrapKey, byte[] CheckHash) FromPassword(string password, byte[] salt, int iterations)
     {
         ArgumentNullException.ThrowIfNull(password);
         // Normalising to FormC first makes a precomposed accent and a letter plus combining mark
@@ -43,7 +43,7 @@ public static class VaultCrypto
         var bytes = Encoding.UTF8.GetBytes(password.Normalize(NormalizationForm.FormC));
         var derived = Rfc2898DeriveBytes.Pbkdf2(bytes, salt, iterations, HashAlgorithmName.SHA256, 64);
         CryptographicOperations.ZeroMemory(bytes);
-        // The first 32 bytes become the check hash and the last 32 the wrap key; swapping the
+        // The first 32 bytes become the wrap key and the last 32 the check hash; swapping the
         // halves would break every existing vault.
         return (derived[..32], derived[32..]);
     }
@@ -52,7 +52,7 @@ public static class VaultCrypto
     /// The same split, for the recovery key — derived with HKDF, since it is already
     /// 20 random bytes and needs no slow stretching.
     /// </summary>
-    public static (byte[] CheckHash, byte[] WrapKey) FromRecovery(byte[] recovery, string email)
+    public static (byte[] WrapKey, byte[] CheckHash) FromRecovery(byte[] recovery, string email)
     {
         // The email is lowercased and trimmed so case or stray spaces do not change the salt; a
         // null email is treated as empty. The info label is fixed, and changing it changes every
