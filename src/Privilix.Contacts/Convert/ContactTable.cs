@@ -227,8 +227,8 @@ public static class ContactTable
             // Business Phone / Home Phone as often as in Mobile Phone,
             // and the take-all fallback must not steal an unclaimed
             // BUSINESS one into one of those columns.
-            var used = new HashSet<Model.PhoneField>();
-            string Next(Func<Model.PhoneField, bool> pick)
+            var used = new HashSet<PhoneField>();
+            string Next(Func<PhoneField, bool> pick)
             {
                 // Once a number is claimed by one column, it is never written to another.
                 var f = c.Phones.FirstOrDefault(p => !used.Contains(p) && pick(p));
@@ -417,9 +417,9 @@ public static class ContactTable
                 string v = row[i].Trim();
                 // An empty label cell is allowed through to the switch here and then does nothing
                 // there. Every other empty cell is skipped before the switch is reached.
-                bool labelled = v.Length == 0 && (mapping[i] == Field.PhoneLabel || mapping[i] == Field.EmailLabel);
-                if (v.Length == 0 && !labelled) continue;
-                string header0 = i < header.Length ? header[i] : string.Empty;
+                bool emptyLabel = v.Length == 0 && (mapping[i] == Field.PhoneLabel || mapping[i] == Field.EmailLabel);
+                if (v.Length == 0 && !emptyLabel) continue;
+                string columnHeader = i < header.Length ? header[i] : string.Empty;
                 switch (mapping[i])
                 {
                     case Field.FullName: c.FormattedName = v; break;
@@ -437,9 +437,9 @@ public static class ContactTable
                             // several numbers, each one gets the same header types and the same
                             // slot. Only the last of them stays in phoneBySlot and can receive the
                             // slot's label.
-                            lastPhone = new PhoneField(part, TypesFromHeader(header0));
+                            lastPhone = new PhoneField(part, TypesFromHeader(columnHeader));
                             c.Phones.Add(lastPhone);
-                            int slot = Slot(header0);
+                            int slot = Slot(columnHeader);
                             if (slot >= 0)
                             {
                                 phoneBySlot[slot] = lastPhone;
@@ -453,7 +453,7 @@ public static class ContactTable
                     case Field.PhoneLabel:
                         if (v.Length == 0) break;
                         {
-                            int slot = Slot(header0);
+                            int slot = Slot(columnHeader);
                             // A label header with a slot number only looks at the value that has
                             // the same slot. A label header without a number labels the most
                             // recent value in the row, whatever its slot.
@@ -467,9 +467,9 @@ public static class ContactTable
                     case Field.Email:
                         foreach (string part in SplitMulti(v))
                         {
-                            lastEmail = new EmailField(part, TypesFromHeader(header0));
+                            lastEmail = new EmailField(part, TypesFromHeader(columnHeader));
                             c.Emails.Add(lastEmail);
-                            int slot = Slot(header0);
+                            int slot = Slot(columnHeader);
                             if (slot >= 0)
                             {
                                 mailBySlot[slot] = lastEmail;
@@ -481,7 +481,7 @@ public static class ContactTable
                     case Field.EmailLabel:
                         if (v.Length == 0) break;
                         {
-                            int slot = Slot(header0);
+                            int slot = Slot(columnHeader);
                             var target = slot >= 0 ? mailBySlot.GetValueOrDefault(slot) : lastEmail;
                             if (target is not null)
                                 Label(target.Types, v, p => target.Pref = p);
@@ -496,13 +496,13 @@ public static class ContactTable
                     // Several street columns for the same address are joined with ", ". For
                     // example, "Street" holding "1 High St" and "Extended Address" holding "Flat
                     // 2" give "1 High St, Flat 2".
-                    case Field.Street: Address(addr, header0).Street = Join(Address(addr, header0).Street, v); break;
-                    case Field.City: Address(addr, header0).Locality = v; break;
-                    case Field.Region: Address(addr, header0).Region = v; break;
-                    case Field.PostalCode: Address(addr, header0).PostalCode = v; break;
-                    case Field.Country: Address(addr, header0).Country = v; break;
-                    case Field.PoBox: Address(addr, header0).PoBox = v; break;
-                    case Field.AddressLine: Address(addr, header0).Street = Join(Address(addr, header0).Street, v); break;
+                    case Field.Street: Address(addr, columnHeader).Street = Join(Address(addr, columnHeader).Street, v); break;
+                    case Field.City: Address(addr, columnHeader).Locality = v; break;
+                    case Field.Region: Address(addr, columnHeader).Region = v; break;
+                    case Field.PostalCode: Address(addr, columnHeader).PostalCode = v; break;
+                    case Field.Country: Address(addr, columnHeader).Country = v; break;
+                    case Field.PoBox: Address(addr, columnHeader).PoBox = v; break;
+                    case Field.AddressLine: Address(addr, columnHeader).Street = Join(Address(addr, columnHeader).Street, v); break;
                     case Field.Website: c.Urls.AddRange(SplitMulti(v)); break;
                     case Field.Groups:
                         // Google joins memberships with " ::: " and marks

@@ -52,12 +52,10 @@ public static class ContactFile
                 return new LoadResult { Path = path, Kind = kind, Contacts = contacts, Report = report, Bytes = bytes.Length };
 
             case FileKind.Excel:
-                var sheet = Xlsx.Read(bytes);
-                return Table(path, kind, sheet, bytes.Length);
+                return Table(path, kind, Xlsx.Read(bytes), bytes.Length);
 
             case FileKind.Csv:
-                var rows = Csv.Parse(DecodeText(bytes));
-                return Table(path, kind, rows, bytes.Length);
+                return Table(path, kind, Csv.Parse(DecodeText(bytes)), bytes.Length);
 
             default:
                 throw new InvalidDataException("This is not a vCard (.vcf), CSV or Excel (.xlsx) file.");
@@ -155,12 +153,11 @@ public static class ContactFile
         var folder = Path.GetDirectoryName(originalPath) ?? string.Empty;
         // A file that is already a versioned one must not become "NAME (clean) (clean)";
         // it is versioned from its own base instead.
-        var full = Path.GetFileNameWithoutExtension(originalPath);
+        var name = Path.GetFileNameWithoutExtension(originalPath);
         // Only a lowercase word suffix, optionally followed by a number, counts as a version
         // marker. So "Team (clean 3)" is reduced to "Team", while "Team (Sales)" is left as it is.
-        var extMatch = Regex.Match(full, @"^(.*) \((?:[a-z]+)(?: \d+)?\)$");
-        if (extMatch.Success) full = extMatch.Groups[1].Value;
-        var name = full;
+        var versionMatch = Regex.Match(name, @"^(.*) \((?:[a-z]+)(?: \d+)?\)$");
+        if (versionMatch.Success) name = versionMatch.Groups[1].Value;
         var ext = extension ?? Path.GetExtension(originalPath);
         var path = Path.Combine(folder, $"{name} ({suffix}){ext}");
         var n = 2;

@@ -1,5 +1,3 @@
-using Privilix.Contacts.VCard;
-
 namespace Privilix.Contacts.Model;
 
 /// <summary>

@@ -36,7 +36,7 @@ public static class VCardReader
         var depth = 0;
         var version = VCardVersion.Unknown;
         var index = 0;
-        var any = false;
+        var cardDecoded = false;
 
         while (reader.Next() is { } line)
         {
@@ -65,7 +65,7 @@ public static class VCardReader
                 {
                     current = new Contact();
                     version = VCardVersion.Unknown;
-                    any = false;
+                    cardDecoded = false;
                 }
                 continue;
             }
@@ -78,7 +78,7 @@ public static class VCardReader
                 {
                     // A card is counted once in DecodedContacts, however many of its properties
                     // needed decoding or repair.
-                    report.DecodedContacts += any ? 1 : 0;
+                    report.DecodedContacts += cardDecoded ? 1 : 0;
                     Finish(current, version, fileName, index++, report);
                     contacts.Add(current);
                     current = null;
@@ -162,7 +162,7 @@ public static class VCardReader
                 if (decodeRepair is not null)
                 {
                     report.Decoded++;
-                    any = true;
+                    cardDecoded = true;
                     current.Repairs.Add($"{Friendly(upper)}: {decodeRepair}");
                 }
                 else if (quoted || (charset is not null && charset is not UTF8Encoding))
@@ -171,7 +171,7 @@ public static class VCardReader
                     {
                         // Non-ASCII text from quoted-printable or an explicit non-UTF-8 charset counts as decoded.
                         report.Decoded++;
-                        any = true;
+                        cardDecoded = true;
                     }
                 }
 
@@ -182,7 +182,7 @@ public static class VCardReader
                 {
                     valueText = repaired;
                     report.Repaired++;
-                    any = true;
+                    cardDecoded = true;
                     current.Repairs.Add($"{Friendly(upper)}: garbled text repaired");
                 }
             }

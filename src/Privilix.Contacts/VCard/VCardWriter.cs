@@ -382,7 +382,7 @@ public static partial class VCardWriter
                     break;
                 case ',':
                     // Commas are escaped in 3.0 and 4.0 only; 2.1 leaves them bare in all values.
-                    sb.Append(v == VCardVersion.V21 || (structured && v == VCardVersion.V21) ? "," : "\\,");
+                    sb.Append(v == VCardVersion.V21 ? "," : "\\,");
                     break;
                 default:
                     sb.Append(ch);
