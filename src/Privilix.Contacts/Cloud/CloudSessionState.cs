@@ -3,10 +3,9 @@ using System;
 namespace Privilix.Contacts.Cloud;
 
 /// <summary>
-/// What the client remembers between processes. `Token` is the Sanctum bearer; `VaultKey`
-/// is the client-derived 32-byte AEAD key. Persisting it alongside the token trades a small
-/// attack surface (disk theft while ~/.config/contacts/cloud.json is plaintext) for the
-/// ability to restore on the next run without re-prompting for the passphrase.
+/// What the client remembers between processes. `Token` is the server's bearer token; `VaultKey`
+/// is the vault's 32-byte AES-GCM key. Keeping it alongside the token lets the next run resume
+/// without asking for the password again, so whoever stores this state must keep it protected.
 /// </summary>
 public sealed record CloudSessionState(string Email, string Token,
                                        DateTimeOffset Expires, byte[] VaultKey);

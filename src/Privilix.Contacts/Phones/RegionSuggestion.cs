@@ -1,16 +1,17 @@
 namespace Privilix.Contacts.Phones;
 
 /// <summary>
-/// How a prefix relates to one E.164 region — the shape of a single column in the map.
+/// The country that a batch of numbers points to, and how many numbers back it.
 /// </summary>
-/// <param name="Region">ISO country code.</param>
-/// <param name="InRegion">Values whose subscriber part follows this prefix.</param>
-/// <param name="WithCode">Values carrying any country code.</param>
-/// <param name="WithoutCode">Values that stop at the prefix instead.</param>
+/// <param name="Region">ISO country code; empty when no number names one.</param>
+/// <param name="InRegion">International numbers from this region.</param>
+/// <param name="WithCode">Numbers that carry a country code, from any region.</param>
+/// <param name="WithoutCode">Numbers saved without a country code.</param>
 public sealed record RegionSuggestion(string Region, int InRegion, int WithCode, int WithoutCode)
 {
     /// <summary>
-    /// Whether this column may act on its own, without an operator to back it.
+    /// Whether the suggestion is clear enough to offer: a real region, named by at least three
+    /// numbers and by half or more of the international ones, in a list that also holds local numbers.
     /// </summary>
     public bool IsClear => Region.Length == 2 && InRegion >= 3 && InRegion * 2 >= WithCode && WithoutCode > 0;
 }
