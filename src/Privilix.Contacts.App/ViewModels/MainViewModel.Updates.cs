@@ -31,8 +31,6 @@ namespace Privilix.Contacts.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    /// <summary>The update manifest's version, when the copy on it is newer than this one.</summary>
-    [ObservableProperty] private System.Version? _latestVersion;
     /// <summary>The heading of the update box ("Version 1.2.0 is out").</summary>
     [ObservableProperty] private string _updateBannerTitle = "A new version is out";
     /// <summary>The small badge above the heading ("NEW VERSION", "READY TO INSTALL").</summary>

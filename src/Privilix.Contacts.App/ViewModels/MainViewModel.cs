@@ -13,7 +13,6 @@ namespace Privilix.Contacts.App.ViewModels;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    private ContactFilter _filter;
     // Changes at this many can be reversed.
     private const int UndoDepth = 30;
 
@@ -43,29 +42,7 @@ public sealed partial class MainViewModel : ObservableObject
     public const string RecommendedErrorReportsText = "Recommended: on. Errors get fixed without you having to describe them; a report never holds file names, folders, pictures or your name.";
     private bool _loadingSettings;
     private bool _checking;
-    private int _openCount;
-    private bool _isLoading;
     public bool HasDuplicates => DuplicateCards.Count > 0;
-    private double _progressValue;
-    private double _progressMaximum;
-    private FilterChip _chosenChip;
-    private string _searchText;
-    private bool _hasSelection;
-    private bool _hasScope;
-    private ContactStats _scopeStats;
-    private bool _showNotice;
-    private bool _noticeClosable;
-    private InfoBarSeverity _noticeSeverity;
-    private int _selectedCount;
-    private ExportTarget _exportTarget;
-    private int _exportedCount;
-    private int _skippedCount;
-    private int _stepIndex;
-    private string _noticeText;
-    private int _fileCount;
-    private int _groupCount;
-    private bool _updateAvailable;
-    private bool _autoInstall;
 
     /// <summary>
     /// Cards for Repaired don't make the book count as having problems, so IsAllClean can be

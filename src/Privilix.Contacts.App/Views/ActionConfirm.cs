@@ -21,10 +21,6 @@ public static class ActionConfirm
     private static Microsoft.UI.Xaml.Media.Brush Res(string key) =>
         (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current.Resources[key];
 
-    /// <summary>A statistic in the dialog's own voice: "1 domain" and "2 domains", not "1 domain(s)".</summary>
-    public static string Count(long n, string one, string many) =>
-        n == 1 ? "1 " + one : n.ToString("N0") + " " + many;
-
     /// <summary>Opens the confirmation and resolves true only if its primary button was clicked.</summary>
     public static async Task<bool> ShowAsync(XamlRoot root, ElementTheme theme, ConfirmSpec spec)
     {

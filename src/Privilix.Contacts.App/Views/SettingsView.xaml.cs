@@ -18,11 +18,9 @@ public sealed partial class SettingsView : UserControl
     public MainViewModel ViewModel => App.ViewModel;
 
     // Each choice carries a line that explains the value the product recommends for it.
-    public static string RecommendedUpdates() =>
-        "Recommended: on, and Install by itself. New versions download in the background and install when you close the app, never while a file is being saved; you are told what changed.";
+    public static string RecommendedUpdates() => MainViewModel.RecommendedUpdatesText;
 
-    public static string RecommendedErrorReports() =>
-        "Recommended: on. Errors get fixed without you having to describe them; a report never holds file names, folders, pictures or your name.";
+    public static string RecommendedErrorReports() => MainViewModel.RecommendedErrorReportsText;
 
     /// <summary>
     /// x:Bind cannot negate a path by itself, so this lets "Use recommended" stay enabled only
