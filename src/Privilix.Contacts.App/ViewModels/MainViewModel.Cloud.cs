@@ -18,7 +18,6 @@ using WinRT.Interop;
 using Privilix.Contacts.Files;
 using Privilix.Contacts.Model;
 using Microsoft.UI.Dispatching;
-using CloudStore = Privilix.Contacts.App.Services.CloudStore;
 
 namespace Privilix.Contacts.App.ViewModels;
 
@@ -61,7 +60,7 @@ public sealed partial class MainViewModel : ObservableObject
         int dupes = Fixes.RemoveRepeatedNumbers(_contacts, DefaultRegion);
         int empties = Fixes.RemoveEmpty(_contacts);
         Changed();
-        var says = new System.Collections.Generic.List<string>();
+        var says = new List<string>();
         if (merged > 0) says.Add(FileRow.Count(merged, "group", "groups") + " merged");
         if (code > 0) says.Add(FileRow.Count(code, "country code", "country codes") + " added");
         if (dupes > 0) says.Add(FileRow.Count(dupes, "repeated number", "repeated numbers") + " removed");
@@ -172,7 +171,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     [RelayCommand]
     private void SetCloudMode(string mode) =>
-        CloudMode = int.Parse(mode, System.Globalization.CultureInfo.InvariantCulture);
+        CloudMode = int.Parse(mode, CultureInfo.InvariantCulture);
 
     /// <summary>Restores a remembered cloud sign-in and reads its list of
     /// saved versions.</summary>
@@ -347,7 +346,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     /// <summary>Lets the UI play the "my contacts are safe now" signature
     /// animation once a cloud save finishes.</summary>
-    public System.Action? CloudSavedAnimation { get; set; }
+    public Action? CloudSavedAnimation { get; set; }
 
     [RelayCommand]
     private async Task OpenFromCloudAsync(CloudRow? row)

@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Globalization;
+using System.Net;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Cloud;
@@ -82,7 +83,7 @@ public sealed partial class MainViewModel : ObservableObject
             CloudProblem = exception.Message;
             // Only forgets the stored cloud when the client itself has dropped its sign-in; a 401
             // while still signed in keeps the saved cloud and just shows the message.
-            if (exception.Status == 401 && !CloudStore.Client.IsSignedIn)
+            if (exception.Status == (int)HttpStatusCode.Unauthorized && !CloudStore.Client.IsSignedIn)
             {
                 CloudStore.Forget();
                 NotifyCloud();

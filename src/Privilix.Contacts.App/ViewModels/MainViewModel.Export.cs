@@ -485,7 +485,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// The numbers the dashboard should read: the match's own while searching, the whole list's
     /// otherwise.
     /// </summary>
-    private Privilix.Contacts.Analysis.ContactStats? ShownStats => _homeStats ?? Stats;
+    private ContactStats? ShownStats => _homeStats ?? Stats;
 
     /// <summary>
     /// Above the three tiles: what the dashboard below it is about.

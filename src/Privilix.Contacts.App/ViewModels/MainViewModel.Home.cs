@@ -111,7 +111,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>Looks at the search again. With <paramref name="now"/> false it waits until the screen is asked for, because this runs on every keystroke and thinking about everything a keystroke changes is what made typing feel slow; by default it does it there and then, for the buttons that only exist because of a search.</summary>
     private void RefreshHomeSearch(bool now = true)
     {
-        var qs = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         var query = Query;
         if (query.Length == 0 || _contacts.Count == 0)
         {
@@ -127,25 +127,25 @@ public sealed partial class MainViewModel : ObservableObject
             var empty = new HashSet<ProblemKind>();
             HomeMatchCount = _homeScope.Count;
             // Only the six the list will show, picked in one pass rather than sorting them all.
-            var best = new List<(Contact c, int rank)>(7);
+            var best = new List<(Contact c, int rank)>(HomeResultsShown + 1);
             foreach (var c in _homeScope)
             {
                 var item = (c, HomeRank(c, cmp, query, name, empty));
                 // Skips an item at once when the list is full and it does not rank before the
                 // current sixth; ties with the sixth lose, so earlier matches keep their place.
-                if (best.Count == 6 && HomeOrder(item, best[^1]) >= 0) continue;
+                if (best.Count == HomeResultsShown && HomeOrder(item, best[^1]) >= 0) continue;
                 var at = best.Count;
                 while (at > 0 && HomeOrder(item, best[at - 1]) < 0) at--;
                 best.Insert(at, item);
                 // Trims back to six after an insert into a full list; with the early skip above,
                 // the list never holds more than six items between iterations.
-                if (best.Count > 6) best.RemoveAt(best.Count - 1);
+                if (best.Count > HomeResultsShown) best.RemoveAt(best.Count - 1);
             }
             HomeResults = best.Select(b => new ContactRow(b.c, empty)).ToList();
         }
         foreach (var p in new[] { nameof(HasHomeQuery), nameof(HomeNoMatch), nameof(HomeHasMatches), nameof(HomeHasMore), nameof(HomeResultsLine), nameof(HomeShowAllText), nameof(HomeSearchHint), nameof(ShowHomeDashboard) })
             OnPropertyChanged(p);
-        Timing($"home search '{query}' -> {HomeMatchCount}", qs);
+        Timing($"home search '{query}' -> {HomeMatchCount}", watch);
         // Every new search bumps the version, so a delayed continuation from an older keystroke
         // sees a mismatch and counts for nothing.
         var version = ++_scopeVersion;
@@ -180,7 +180,7 @@ public sealed partial class MainViewModel : ObservableObject
     /// <summary>The statistics, duplicate groups and problems the scoped home screen needs, over just the matching contacts.</summary>
     private void ApplyScope()
     {
-        var qs = System.Diagnostics.Stopwatch.StartNew();
+        var watch = Stopwatch.StartNew();
         // Cleared first so a second EnsureScope call during this pass does not start it again.
         _scopePending = false;
         _scopeContacts = _homeScope;
@@ -210,7 +210,7 @@ public sealed partial class MainViewModel : ObservableObject
         foreach (var p in new[] { nameof(HasHomeQuery), nameof(HomeNoMatch), nameof(HomeHasMatches), nameof(HomeHasMore), nameof(HomeResultsLine), nameof(HomeShowAllText), nameof(HomeSearchHint), nameof(IsHomeScoped), nameof(ShowHomeDashboard), nameof(HomeEyebrow), nameof(HomeTitle), nameof(HomeSubtitle), nameof(HomeQualityFraction), nameof(HomeQualityAfterFraction), nameof(HomeQualityText), nameof(HomeHealthEyebrow), nameof(HomeHealthVerdict), nameof(HomeHealthLine), nameof(HomeFixText), nameof(HomeCanFix), nameof(HomeSeeText), nameof(HomeContactCount), nameof(HomeNumberCount), nameof(HomeValidShare), nameof(HomeDuplicateCount), nameof(HomeProblemCount) })
             OnPropertyChanged(p);
         RebuildNextSteps();
-        Timing($"home dashboard '{_scopeQuery}' -> {_scopeContacts.Count}", qs);
+        Timing($"home dashboard '{_scopeQuery}' -> {_scopeContacts.Count}", watch);
     }
 
     private void BuildScopedSteps(List<NextStep> steps)
