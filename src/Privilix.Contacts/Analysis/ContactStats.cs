@@ -1,5 +1,4 @@
 using Privilix.Contacts.Cleaning;
-using Privilix.Contacts.Files;
 using Privilix.Contacts.Model;
 using Privilix.Contacts.Phones;
 

@@ -1,10 +1,8 @@
-using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Privilix.Contacts.Model;
 using Privilix.Contacts.VCard;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Privilix.Contacts.Cloud;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using PhoneNumbers;
-
 namespace Privilix.Contacts.Phones;
 
 /// <summary>What a number is and where it lives, as libphonenumber reads the digits.</summary>

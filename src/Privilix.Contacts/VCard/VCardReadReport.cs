@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Linq;
 using Privilix.Contacts.Model;
 
 namespace Privilix.Contacts.VCard;
