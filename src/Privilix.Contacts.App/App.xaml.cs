@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Privilix.Contacts.App.Services;

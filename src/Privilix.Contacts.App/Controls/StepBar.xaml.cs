@@ -1,4 +1,3 @@
-using System;
 using System.Globalization;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
@@ -6,7 +5,6 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
-using Microsoft.UI.Xaml.Controls.Primitives;
 namespace Privilix.Contacts.App.Controls;
 
 /// <summary>

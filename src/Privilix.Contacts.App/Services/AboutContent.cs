@@ -1,5 +1,3 @@
-using System;
-using System.Threading;
 using BelviRa.Shared;
 using Privilix.Contacts.App.ViewModels;
 

@@ -1,4 +1,3 @@
-using System.Linq;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Model;
 using Privilix.Contacts.Phones;

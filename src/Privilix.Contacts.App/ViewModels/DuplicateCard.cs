@@ -1,5 +1,4 @@
 using Privilix.Contacts.Cleaning;
-using Privilix.Contacts.Model;
 using Microsoft.UI.Xaml.Media;
 
 namespace Privilix.Contacts.App.ViewModels;

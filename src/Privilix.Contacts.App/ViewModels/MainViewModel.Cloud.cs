@@ -1,23 +1,13 @@
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Privilix.Contacts.Analysis;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Cloud;
-using Privilix.Contacts.Phones;
 using Privilix.Contacts.App.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Media;
-using Microsoft.UI.Xaml.Media.Animation;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Storage;
-using WinRT.Interop;
 using Privilix.Contacts.Files;
 using Privilix.Contacts.Model;
-using Microsoft.UI.Dispatching;
 
 namespace Privilix.Contacts.App.ViewModels;
 

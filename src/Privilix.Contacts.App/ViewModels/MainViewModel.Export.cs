@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using Privilix.Contacts.Analysis;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Convert;

@@ -1,15 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Threading.Tasks;
 using Privilix.Contacts.Analysis;
 using Privilix.Contacts.App.Services;
-using Privilix.Contacts.App.Views;
 using Privilix.Contacts.Cleaning;
 using Privilix.Contacts.Model;
 using Privilix.Contacts.Phones;

@@ -1,7 +1,3 @@
-using Privilix.Contacts.App.Services;
-using Privilix.Contacts.Cloud;
-using Privilix.Contacts.Files;
-using Privilix.Contacts.Model;
 using Microsoft.UI.Xaml.Controls;
 
 namespace Privilix.Contacts.App.ViewModels;

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace Privilix.Contacts.App.ViewModels;

@@ -1,27 +1,7 @@
-using System.ComponentModel;
-using System.Numerics;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Privilix.Contacts.App.Services;
-using Privilix.Contacts.App.Views;
-using Privilix.Contacts.Cloud;
-using Privilix.Contacts.Model;
-using Privilix.Contacts.Phones;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.UI.Text;
-using Microsoft.UI.Xaml;
-using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Hosting;
-using Microsoft.UI.Xaml.Media.Imaging;
-using Windows.ApplicationModel.DataTransfer;
-using Windows.Graphics.Imaging;
-using Microsoft.Windows.AppNotifications;
-using Windows.Graphics;
-using Windows.Storage;
-using Windows.Storage.Pickers;
-using Windows.System;
-using WinRT.Interop;
 
 namespace Privilix.Contacts.App.ViewModels;
 

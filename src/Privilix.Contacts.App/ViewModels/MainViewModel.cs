@@ -1,13 +1,10 @@
 using System.Globalization;
-using Privilix.Contacts.App.Services;
 using Privilix.Contacts.Analysis;
 using Privilix.Contacts.Phones;
 using Privilix.Contacts.Cleaning;
-using Privilix.Contacts.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.UI.Dispatching;
-using Microsoft.UI.Xaml.Controls;
 
 namespace Privilix.Contacts.App.ViewModels;
 

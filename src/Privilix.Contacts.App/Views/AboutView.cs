@@ -1,6 +1,5 @@
 using BelviRa.Shared;
 using Privilix.Contacts.App.Services;
-using Privilix.Contacts.App.ViewModels;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

@@ -4,11 +4,9 @@
 // has to be ticked before the primary button is enabled.
 using System.Diagnostics;
 using Privilix.Contacts.App.Services;
-using Microsoft.UI.Dispatching;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Windows.Foundation;
 
 namespace Privilix.Contacts.App.Views;
 

@@ -1,4 +1,3 @@
-using Privilix.Contacts.App;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.ViewModels;
 using Microsoft.UI.Xaml;

@@ -1,8 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.ViewModels;
 using Privilix.Contacts.Model;

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.ViewModels;
 using Microsoft.UI.Xaml;

@@ -1,9 +1,6 @@
 using System.ComponentModel;
-using Privilix.Contacts.App.Controls;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.ViewModels;
-using Microsoft.UI;
-using Microsoft.UI.Input;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;

@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using Privilix.Contacts.App.Services;
 using Privilix.Contacts.App.ViewModels;
 using Microsoft.UI.Xaml;
