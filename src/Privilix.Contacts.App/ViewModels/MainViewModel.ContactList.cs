@@ -19,7 +19,7 @@ namespace Privilix.Contacts.App.ViewModels;
 /// </summary>
 public sealed partial class MainViewModel : ObservableObject
 {
-    // === synced cloud ==========================================================
+    // === the cloud account =====================================================
 
     [RelayCommand]
     private async Task SignOutCloudAsync()
